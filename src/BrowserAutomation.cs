@@ -108,7 +108,7 @@ public sealed class BrowserAutomation(WebView2 view, Action<string>? report = nu
     /// case-insensitively so camelCase script fields fill the classes below. WaitAsync only stops
     /// waiting; the script keeps running in the page.
     /// </summary>
-    public async Task<T> Eval<T>(string script, CancellationToken ct)
+    public async Task<T> Eval<T>(string script, CancellationToken ct = default)
     {
         ct.ThrowIfCancellationRequested();
         string json = await view.ExecuteScriptAsync(script).WaitAsync(ct);
@@ -120,7 +120,7 @@ public sealed class BrowserAutomation(WebView2 view, Action<string>? report = nu
     /// and always removed. A failure throws with the web error status, and a timeout surfaces as
     /// TimeoutException from WaitAsync.
     /// </summary>
-    public async Task Navigate(string url, CancellationToken ct)
+    public async Task Navigate(string url, CancellationToken ct = default)
     {
         ct.ThrowIfCancellationRequested();
         // Continuations run asynchronously, so the code after the await does not run inside the
@@ -149,7 +149,7 @@ public sealed class BrowserAutomation(WebView2 view, Action<string>? report = nu
     /// Requires a map page, stops with an error when the script reports a verification block, and
     /// drops rows whose name is blank.
     /// </summary>
-    public async Task<List<Business>> ReadMap(CancellationToken ct)
+    public async Task<List<Business>> ReadMap(CancellationToken ct = default)
     {
         if (!MapOrigin(view.Source)) throw new InvalidOperationException("Google veya Yandex Haritalar arama sayfasını açın. Giriş / doğrulama ekranı varsa önce tamamlayın.");
         var result = await Eval<MapResult>(Script("maps"), ct);
@@ -157,7 +157,7 @@ public sealed class BrowserAutomation(WebView2 view, Action<string>? report = nu
         return result.Rows.Where(x => !string.IsNullOrWhiteSpace(x.Name)).ToList();
     }
 
-    public async Task<bool> ScrollMap(CancellationToken ct)
+    public async Task<bool> ScrollMap(CancellationToken ct = default)
     {
         // Returns false without running any script when the page is not a map.
         if (!MapOrigin(view.Source)) return false;
@@ -169,7 +169,7 @@ public sealed class BrowserAutomation(WebView2 view, Action<string>? report = nu
     /// skipped. It throws on missing consent, an over-long description, a missing message box or a
     /// failed proof.
     /// </summary>
-    public async Task<string> PrepareWhatsApp(Business row, Settings campaign, CancellationToken ct)
+    public async Task<string> PrepareWhatsApp(Business row, Settings campaign, CancellationToken ct = default)
     {
         // State from the previous recipient is cleared first, so no earlier approval or prepared
         // media can carry over to this number.
@@ -298,7 +298,7 @@ public sealed class BrowserAutomation(WebView2 view, Action<string>? report = nu
     /// five empties return "" on the eighth sample. With no decision after 20 samples, a
     /// not-verified status is returned.
     /// </summary>
-    public async Task<string> CheckHistory(CancellationToken ct)
+    public async Task<string> CheckHistory(CancellationToken ct = default)
     {
         report?.Invoke("Önceki sohbet kontrol ediliyor…");
         int emptySamples = 0;
@@ -333,7 +333,7 @@ public sealed class BrowserAutomation(WebView2 view, Action<string>? report = nu
     /// passed as a new Settings whose only set property is Description. Failures other than
     /// cancellation are wrapped with the count of completed parts, and nothing is retried.
     /// </summary>
-    public async Task ClickSend(Settings campaign, Business row, CancellationToken ct)
+    public async Task ClickSend(Settings campaign, Business row, CancellationToken ct = default)
     {
         int completed = 0;
         try

@@ -252,7 +252,7 @@ public static class MiningAccount
             // shows "A1B2C3". An ID shorter than six characters makes Substring throw.
             report("Bağlantı kodu: " + id.Substring(id.Length - 6).ToUpperInvariant() + " • Tarayıcıda aynı kodu kontrol edip bu bilgisayarı onaylayın.");
         }
-        Process.Start(new ProcessStartInfo(start.GetProperty("url").GetString()!) { UseShellExecute = true });
+        Compat.Open(start.GetProperty("url").GetString()!);
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
         // The linked source ends polling after ten minutes or when the caller cancels; either way
         // Delay or ApiPost throws an OperationCanceledException.

@@ -87,7 +87,7 @@ public sealed class MainForm : Form
         }, silent: false));
         Button("Paketleri sitede incele", actions, () =>
         {
-            Process.Start(new ProcessStartInfo("https://www.products.example/?page=mining#mining-paketler") { UseShellExecute = true });
+            Compat.Open("https://www.products.example/?page=mining#mining-paketler");
             return Task.CompletedTask;
         }, false);
         // Cancels whatever Run job is active, including the login wait; lockWhenBusy is false so
@@ -250,7 +250,7 @@ public sealed class MainForm : Form
         panel.Controls.Add(new Label { Text = "Sitedeki adres işletmenin güncel adresi olmayabilir. Kaynağı inceleyin veya doğruladığınız adresi yazın. Kişisel e-posta adresleri de kullanılabilir.", AutoSize = true, MaximumSize = new Size(680, 0) });
         panel.Controls.Add(new TextBox { Text = row.EmailSources.Length > 0 ? row.EmailSources : row.FoundEmails, Multiline = true, ReadOnly = true, Dock = DockStyle.Fill, ScrollBars = ScrollBars.Vertical });
         var address = new ComboBox { Dock = DockStyle.Top, Text = row.Email, DropDownStyle = ComboBoxStyle.DropDown };
-        address.Items.AddRange(row.FoundEmails.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+        address.Items.AddRange(row.FoundEmails.Split(';').Select(x => x.Trim()).Where(x => x.Length > 0).ToArray());
         panel.Controls.Add(address);
         var choose = new Button { Text = "Bu adresi kullan", AutoSize = true, Anchor = AnchorStyles.Right };
         choose.Click += (_, _) =>
@@ -1815,7 +1815,7 @@ public sealed class MainForm : Form
             // busy or the download failed, installer stays null.
             await Run(async ct => installer = await UpdateClient.Download(release, percent => status.Text = $"Güncelleme indiriliyor: %{percent}", ct));
             // The installer is started and the form closed only when a file was downloaded.
-            if (installer != null) { Process.Start(new ProcessStartInfo(installer) { UseShellExecute = true }); Close(); }
+            if (installer != null) { Compat.Open(installer); Close(); }
         }
         catch (Exception ex)
         {

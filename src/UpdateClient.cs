@@ -75,8 +75,8 @@ public static class UpdateClient
             using var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromMinutes(4) };
             using var response = await client.GetAsync(release.Url, HttpCompletionOption.ResponseHeadersRead, ct);
             response.EnsureSuccessStatusCode();
-            await using var source = await response.Content.ReadAsStreamAsync(ct);
-            await using (var output = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            using var source = await response.Content.ReadAsStreamAsync(ct);
+            using (var output = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
                 var buffer = new byte[81920]; long total = 0; int read;
                 while ((read = await source.ReadAsync(buffer, ct)) > 0)
@@ -90,7 +90,7 @@ public static class UpdateClient
                 }
                 if (total != release.Size) throw new InvalidDataException("Güncelleme indirmesi tamamlanmadı.");
             }
-            await using (var check = File.OpenRead(temporary))
+            using (var check = File.OpenRead(temporary))
                 if (!CryptographicOperations.FixedTimeEquals(await SHA256.HashDataAsync(check, ct), Convert.FromHexString(release.Sha256)))
                     throw new InvalidDataException("Güncelleme dosyası doğrulanamadı.");
             File.Move(temporary, target, true);
