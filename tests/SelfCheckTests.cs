@@ -1,0 +1,36 @@
+using System.Diagnostics;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RenteVel.Tests;
+
+/// <summary>
+/// Runs the program's own self-check switches the way a user does, and expects exit code 0 and a
+/// result file holding only PASS lines.
+/// </summary>
+public class SelfCheckTests
+{
+    internal static string Folder => AppDomain.CurrentDomain.BaseDirectory;
+
+    internal static int RunProgram(string arguments, int seconds = 120)
+    {
+        using var process = Process.Start(new ProcessStartInfo("mono", "RenteVel.exe " + arguments) { WorkingDirectory = Folder, UseShellExecute = false })!;
+        if (!process.WaitForExit(seconds * 1000)) { process.Kill(); throw new TimeoutException(arguments); }
+        return process.ExitCode;
+    }
+
+    [Theory]
+    [InlineData("--records-test", "records-test-results.txt")]
+    [InlineData("--license-test", "license-tests.txt")]
+    [InlineData("--devices-test", "devices-tests.txt")]
+    [InlineData("--email-test", "email-tests.txt")]
+    public void SwitchPassesEveryCheck(string option, string resultFile)
+    {
+        var file = Path.Combine(Folder, resultFile);
+        File.Delete(file);
+        Assert.Equal(0, RunProgram(option));
+        var lines = File.ReadAllLines(file);
+        Assert.NotEmpty(lines);
+        Assert.All(lines, line => Assert.StartsWith("PASS ", line));
+    }
+}
