@@ -12,7 +12,7 @@ public class SelfCheckTests
 {
     internal static string Folder => AppDomain.CurrentDomain.BaseDirectory;
 
-    internal static int RunProgram(string arguments, int seconds = 120)
+    internal static int RunProgram(string arguments, int seconds = 300)
     {
         using var process = Process.Start(new ProcessStartInfo("mono", "RenteVel.exe " + arguments) { WorkingDirectory = Folder, UseShellExecute = false })!;
         if (!process.WaitForExit(seconds * 1000)) { process.Kill(); throw new TimeoutException(arguments); }
@@ -24,6 +24,7 @@ public class SelfCheckTests
     [InlineData("--license-test", "license-tests.txt")]
     [InlineData("--devices-test", "devices-tests.txt")]
     [InlineData("--email-test", "email-tests.txt")]
+    [InlineData("--self-test", "self-test.txt")]
     public void SwitchPassesEveryCheck(string option, string resultFile)
     {
         var file = Path.Combine(Folder, resultFile);
