@@ -1,6 +1,4 @@
-using System.Drawing;
 using System.Text;
-using System.Windows.Forms;
 using Microsoft.Web.WebView2.WinForms;
 
 namespace RenteVel.Tests;

@@ -1,4 +1,3 @@
-using System.Windows.Forms;
 
 namespace RenteVel.Tests;
 
@@ -40,13 +39,13 @@ internal static class Ui
         All(root).OfType<T>().First(c => c.Text == text);
 
     /// <summary>
-    /// Clicks a button as a user does, on its tab.
+    /// Clicks a button as a user does, on its tab; tab names the tab page when buttons share a text.
     /// </summary>
-    public static void Click(Control root, string text)
+    public static void Click(Control root, string text, string? tab = null)
     {
-        var button = Find<Button>(root, text);
-        if (All(root).OfType<TabControl>().FirstOrDefault() is { } tabs && tabs.TabPages.Cast<TabPage>().FirstOrDefault(p => All(p).Contains(button)) is { } page)
-            tabs.SelectedTab = page;
+        var button = Find<Button>(tab == null ? root : Find<TabPage>(root, tab), text);
+        for (Control control = button; control.Parent != null; control = control.Parent)
+            if (control is TabPage page && control.Parent is TabControl tabs) tabs.SelectedTab = page;
         button.PerformClick();
     }
 
@@ -62,11 +61,31 @@ internal static class Ui
     /// <summary>
     /// Waits for a (modal) form to open, checks it and closes it.
     /// </summary>
-    public static async Task WhenOpen<T>(Func<T, Task> check) where T : Form
+    public static async Task WhenOpen(Func<Form, bool> match, Func<Form, Task> check, int seconds = 60)
     {
-        await Until(() => Application.OpenForms.OfType<T>().Any(f => f.Visible));
-        var form = Application.OpenForms.OfType<T>().First();
+        await Until(() => Application.OpenForms.Cast<Form>().Any(f => f.Visible && match(f)), seconds);
+        var form = Application.OpenForms.Cast<Form>().First(f => f.Visible && match(f));
         try { await check(form); }
-        finally { form.Close(); }
+        finally { if (!form.IsDisposed && form.Visible) form.Close(); }
     }
+
+    public static Task WhenOpen<T>(Func<T, Task> check) where T : Form => WhenOpen(f => f is T, f => check((T)f));
+
+    /// <summary>
+    /// Waits for a message box with this caption, answers it and gives its text.
+    /// </summary>
+    public static async Task<string> MessageBox(string caption, DialogResult answer = DialogResult.OK, int seconds = 60)
+    {
+        var text = "";
+        await WhenOpen(f => f.GetType().Name == "MessageBoxForm" && f.Text == caption, box =>
+        {
+            text = (string)box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(box);
+            box.DialogResult = answer;
+            return Task.CompletedTask;
+        }, seconds);
+        return text;
+    }
+
+    public static T Private<T>(object owner, string name) =>
+        (T)owner.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(owner);
 }
