@@ -1,7 +1,7 @@
 /*
  * STAND-IN servers for RenteVel on this machine: one ASP.NET Core program on https://127.0.0.1:443
  * that answers, by host name, for the company's server package (subscriptions.example, see
- * Company.cs). stubs/start builds and starts it with the stubs folder as its argument; its state
+ * Company.cs). stubs/start builds and starts it with the stubs folder and its TLS folder as arguments; its state
  * lives in stubs/data.
  */
 using System.Net;
@@ -35,7 +35,7 @@ public static class Program
         State = State.Load();
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
         Settings = builder.Configuration;
-        var certificate = X509Certificate2.CreateFromPemFile(Path.Combine(Stubs, "tls", "server.crt"), Path.Combine(Stubs, "tls", "server.key"));
+        var certificate = X509Certificate2.CreateFromPemFile(Path.Combine(args[1], "server.crt"), Path.Combine(args[1], "server.key"));
         builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, 443, listen => listen.UseHttps(certificate)));
         var app = builder.Build();
         app.Run(async context =>
