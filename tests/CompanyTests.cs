@@ -282,4 +282,27 @@ public class CompanyTests
         Assert.Equal("İşlem durduruldu veya bağlantı zaman aşımına uğradı. Mevcut sonuçlar korundu.", Stand.Status(form));
         Assert.Equal("E-posta sunucusu kabul etti", Stand.Rows(form)[0].Status);
     });
+
+    [Fact]
+    public Task TeamOwnerCreatesACompanyAndCopiesItsCode() => Ui.Run(async () =>
+    {
+        await Stand.Company("enterprise", team: true, owner: true);
+        var form = await Stand.Open();
+        var created = Ui.WhenOpen<CompanyDialog>(async dialog =>
+        {
+            Ui.All(dialog).OfType<TextBox>().Last().Text = "Yeni Şube";
+            Ui.Click(dialog, "Yeni firma ve kod oluştur");
+            await Ui.Until(() => !dialog.Visible);
+        });
+        Ui.Click(form, "Firma oluştur / firma koduna bağlan");
+        await created;
+        await Ui.Until(() => form.IsDisposed || !form.Visible);
+        form.Dispose();
+        var settings = SettingsStore.Load();
+        Assert.Equal("Yeni Şube", settings.TenantName);
+        Assert.Matches("^FM(-[0-9A-F]{8}){4}$", settings.CompanyCode);
+        using var restarted = await Stand.Open();
+        Ui.Click(restarted, "Firma kodunu kopyala");
+        Assert.Equal(settings.CompanyCode, Clipboard.GetText());
+    });
 }

@@ -13,7 +13,16 @@ internal static class Stand
 {
     public static string Repo => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
     public static string Outbox => Path.Combine(Repo, "stubs", "data", "outbox");
+    public static string Releases => Path.Combine(Repo, "stubs", "data", "releases");
+    public static string BrowserLog => Path.Combine(Repo, "stubs", "data", "browser.log");
     public static readonly HttpClient Http = new();
+
+    /// <summary>
+    /// What the program opens goes to the browser stand-in, as with the start command.
+    /// </summary>
+    static Stand() => Environment.SetEnvironmentVariable("BROWSER", Path.Combine(Repo, "stubs", "browser"));
+
+    public static bool Visited(string target) => File.Exists(BrowserLog) && File.ReadAllLines(BrowserLog).Contains(target);
 
     /// <summary>
     /// A test's own call to the stand-in: this device's plan, with its usage cleared.

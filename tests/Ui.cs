@@ -53,7 +53,9 @@ internal static class Ui
     {
         for (var waited = 0; !condition(); waited += 100)
         {
-            if (waited > seconds * 1000) throw new TimeoutException("The window did not reach the expected state.");
+            if (waited > seconds * 1000)
+                throw new TimeoutException("The window did not reach the expected state. Open: " + string.Join(" | ", Application.OpenForms.Cast<Form>().Select(f =>
+                    f.Text + (f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(f) is string text ? ": " + text : ""))));
             await Task.Delay(100);
         }
     }

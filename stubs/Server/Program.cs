@@ -1,7 +1,7 @@
 /*
  * STAND-IN servers for RenteVel on this machine: one ASP.NET Core program on https://127.0.0.1:443
  * that answers, by host name, for the company's server package (subscriptions.example, see
- * Company.cs). stubs/start builds and starts it with the stubs folder and its TLS folder as arguments; its state
+ * Company.cs) and the maker's sign-in, update and packages servers (Vendor.cs). stubs/start builds and starts it with the stubs folder and its TLS folder as arguments; its state
  * lives in stubs/data.
  */
 using System.Net;
@@ -44,7 +44,10 @@ public static class Program
             {
                 switch (context.Request.Host.Host)
                 {
-                    case "subscriptions.example": await Company.Handle(context); break;
+                    case "subscriptions.example" or "vendor.example": await Company.Handle(context); break;
+                    case "api.vendor.example": await Vendor.SignIn(context); break;
+                    case "downloads.example": await Vendor.Downloads(context); break;
+                    case "www.products.example": await Vendor.Packages(context); break;
                     default: context.Response.StatusCode = 404; break;
                 }
             }
