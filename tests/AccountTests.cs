@@ -8,6 +8,7 @@ namespace RenteVel.Tests;
 /// <summary>
 /// The account tab's jobs against the sign-in service stand-in.
 /// </summary>
+[Collection("stand-in")]
 public class AccountTests
 {
     static string AccountLine(MainForm form) => Ui.Private<Label>(form, "accountStatus").Text;

@@ -8,6 +8,7 @@ namespace RenteVel.Tests;
 /// <summary>
 /// The jobs that go through the company's server (the stand-in), each from its control.
 /// </summary>
+[Collection("stand-in")]
 public class CompanyTests
 {
     internal const string Address = "kayit@ornek.example";

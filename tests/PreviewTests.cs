@@ -3,6 +3,7 @@ using Microsoft.Web.WebView2.WinForms;
 
 namespace RenteVel.Tests;
 
+[Collection("stand-in")]
 public class PreviewTests
 {
     /// <summary>

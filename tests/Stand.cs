@@ -9,6 +9,19 @@ namespace RenteVel.Tests;
 /// The stand-in servers as a test meets them, and the main window opened on a company of the
 /// test's own.
 /// </summary>
+[CollectionDefinition("stand-in")]
+public sealed class StandInCollection : ICollectionFixture<StandInCollection.OwnPlan>
+{
+    /// <summary>
+    /// Gives this device back its own plan and usage once the tests are done.
+    /// </summary>
+    public sealed class OwnPlan : IDisposable
+    {
+        public void Dispose() => Stand.Http.PostAsync("https://subscriptions.example/stub/device",
+            new StringContent(JsonSerializer.Serialize(new { device = CompanyClient.DeviceId, restore = true }), Encoding.UTF8, "application/json")).Wait();
+    }
+}
+
 internal static class Stand
 {
     public static string Repo => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));

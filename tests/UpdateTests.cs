@@ -4,6 +4,7 @@ namespace RenteVel.Tests;
 /// <summary>
 /// The update check against the stand-in update server, whose releases folder the test fills.
 /// </summary>
+[Collection("stand-in")]
 public class UpdateTests
 {
     static string Installer(string version) => Path.Combine(Stand.Releases, "RenteVel-Setup-" + version + ".exe");

@@ -390,7 +390,8 @@ public static class Company
 
     /// <summary>
     /// A test's own call: sets its device's plan (absent fields give the demo) and may clear what
-    /// the device has used and its pause between sends.
+    /// the device has used and its pause between sends; restore gives the device back the plan and
+    /// usage it had before its tests.
     /// </summary>
     static object TestDevice(JsonObject body)
     {
@@ -398,7 +399,14 @@ public static class Company
         {
             var device = Text(body["device"]);
             if (!Regex.IsMatch(device, "^[a-f0-9]{32}$")) throw new Refusal(400, "device");
+            if (body["restore"]?.GetValue<bool>() == true)
+            {
+                if (State.TestBackups.Remove(device, out var own)) State.Plans[device] = own;
+                State.Save();
+                return State.Entitlement(State.Plan(device), "");
+            }
             var plan = State.Plan(device);
+            if (!State.TestBackups.ContainsKey(device)) State.TestBackups[device] = System.Text.Json.JsonSerializer.Deserialize<DevicePlan>(System.Text.Json.JsonSerializer.Serialize(plan))!;
             if (body["reset"]?.GetValue<bool>() == true) { State.Plans[device] = plan = new(); foreach (var key in State.NextSend.Keys.Where(k => k.StartsWith(device)).ToList()) State.NextSend.Remove(key); }
             plan.Tier = Text(body["tier"]) is { Length: > 0 } tier ? tier : "free";
             plan.EmailLimit = body["emailLimit"]?.GetValue<int>() ?? 0;

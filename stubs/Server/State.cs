@@ -115,6 +115,8 @@ public sealed class State
     public Dictionary<string, DateTimeOffset> NextSend { get; set; } = [];
     public Dictionary<string, Account> Accounts { get; set; } = [];
     public Dictionary<string, Pairing> Pairings { get; set; } = [];
+    /// <summary>A device's own plan and usage, kept while tests set theirs.</summary>
+    public Dictionary<string, DevicePlan> TestBackups { get; set; } = [];
 
     static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web) { WriteIndented = true };
     static string File => Path.Combine(Program.Data, "state.json");
