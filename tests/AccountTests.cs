@@ -171,11 +171,9 @@ public class AccountTests
     public async Task WaitForExitStartsOnlyAfterThatProcessEnded()
     {
         using var earlier = Process.Start("sleep", "4")!;
-        var home = Path.Combine(Path.GetTempPath(), "RenteVelHome-" + Guid.NewGuid().ToString("N"));
-        var start = new ProcessStartInfo("mono", "RenteVel.exe --wait-for-exit " + earlier.Id) { WorkingDirectory = SelfCheckTests.Folder, UseShellExecute = false };
-        start.EnvironmentVariables["HOME"] = home;
+        var home = SelfCheckTests.NewHome();
         var active = Path.Combine(home, ".local", "share", "RenteVel", "active-company.txt");
-        using var process = Process.Start(start)!;
+        using var process = Process.Start(SelfCheckTests.Program("--wait-for-exit " + earlier.Id, home))!;
         try
         {
             await Ui.Until(() => File.Exists(active));

@@ -34,12 +34,10 @@ public class CompanyTests
     [Fact]
     public async Task FirstStartEnrollsThePersonalWorkspaceAndSyncs()
     {
-        var home = Path.Combine(Path.GetTempPath(), "RenteVelHome-" + Guid.NewGuid().ToString("N"));
-        var start = new ProcessStartInfo("mono", "RenteVel.exe") { WorkingDirectory = SelfCheckTests.Folder, UseShellExecute = false };
-        start.EnvironmentVariables["HOME"] = home;
+        var home = SelfCheckTests.NewHome();
         var root = Path.Combine(home, ".local", "share", "RenteVel");
         string Company() => Path.Combine(root, "Companies", File.ReadAllText(Path.Combine(root, "active-company.txt")));
-        using (var process = Process.Start(start)!)
+        using (var process = Process.Start(SelfCheckTests.Program("", home))!)
             try { await Ui.Until(() => File.Exists(Path.Combine(root, "active-company.txt")) && File.Exists(Path.Combine(Company(), "records.bin"))); }
             finally { process.Kill(); }
         var settings = JsonSerializer.Deserialize<Settings>(File.ReadAllText(Path.Combine(Company(), "settings.json")))!;

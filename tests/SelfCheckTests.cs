@@ -12,9 +12,22 @@ public class SelfCheckTests
 {
     internal static string Folder => AppDomain.CurrentDomain.BaseDirectory;
 
+    /// <summary>
+    /// The program started as a user starts it, with a home of its own, so that no saved account
+    /// or settings of this machine's user take part.
+    /// </summary>
+    internal static ProcessStartInfo Program(string arguments, string home)
+    {
+        var start = new ProcessStartInfo("mono", ("RenteVel.exe " + arguments).Trim()) { WorkingDirectory = Folder, UseShellExecute = false };
+        start.EnvironmentVariables["HOME"] = home;
+        return start;
+    }
+
+    internal static string NewHome() => Path.Combine(Path.GetTempPath(), "RenteVelHome-" + Guid.NewGuid().ToString("N"));
+
     internal static int RunProgram(string arguments, int seconds = 300)
     {
-        using var process = Process.Start(new ProcessStartInfo("mono", "RenteVel.exe " + arguments) { WorkingDirectory = Folder, UseShellExecute = false })!;
+        using var process = Process.Start(Program(arguments, NewHome()))!;
         if (!process.WaitForExit(seconds * 1000)) { process.Kill(); throw new TimeoutException(arguments); }
         return process.ExitCode;
     }

@@ -31,9 +31,14 @@ internal static class Stand
     public static readonly HttpClient Http = new();
 
     /// <summary>
-    /// What the program opens goes to the browser stand-in, as with the start command.
+    /// What the program opens goes to the browser stand-in, and the WebView2 stand-in reaches the
+    /// stand-in map sites and WhatsApp Web, as with the start command.
     /// </summary>
-    static Stand() => Environment.SetEnvironmentVariable("BROWSER", Path.Combine(Repo, "stubs", "browser"));
+    static Stand()
+    {
+        Environment.SetEnvironmentVariable("BROWSER", Path.Combine(Repo, "stubs", "browser"));
+        Environment.SetEnvironmentVariable("WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS", File.ReadAllText(Path.Combine(Repo, "stubs", "data", "webview2-arguments")).Trim());
+    }
 
     public static bool Visited(string target) => File.Exists(BrowserLog) && File.ReadAllLines(BrowserLog).Contains(target);
 

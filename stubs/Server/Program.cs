@@ -1,7 +1,8 @@
 /*
  * STAND-IN servers for RenteVel on this machine: one ASP.NET Core program on https://127.0.0.1:443
  * that answers, by host name, for the company's server package (subscriptions.example, see
- * Company.cs) and the maker's sign-in, update and packages servers (Vendor.cs). stubs/start builds and starts it with the stubs folder and its TLS folder as arguments; its state
+ * Company.cs), the maker's sign-in, update and packages servers (Vendor.cs), and the map sites and
+ * WhatsApp Web for the browser stand-in (Sites.cs). stubs/start builds and starts it with the stubs folder and its TLS folder as arguments; its state
  * lives in stubs/data.
  */
 using System.Net;
@@ -42,12 +43,16 @@ public static class Program
         {
             try
             {
+                if (context.Request.Path == "/stub/whatsapp") { await Sites.TestMessages(context); return; }
                 switch (context.Request.Host.Host)
                 {
                     case "subscriptions.example" or "vendor.example": await Company.Handle(context); break;
                     case "api.vendor.example": await Vendor.SignIn(context); break;
                     case "downloads.example": await Vendor.Downloads(context); break;
                     case "www.products.example": await Vendor.Packages(context); break;
+                    case "www.google.com" or "maps.google.com": await Sites.Google(context); break;
+                    case "yandex.com.tr": await Sites.Yandex(context); break;
+                    case "web.whatsapp.com": await Sites.WhatsApp(context); break;
                     default: context.Response.StatusCode = 404; break;
                 }
             }

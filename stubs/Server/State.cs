@@ -115,6 +115,8 @@ public sealed class State
     public Dictionary<string, DateTimeOffset> NextSend { get; set; } = [];
     public Dictionary<string, Account> Accounts { get; set; } = [];
     public Dictionary<string, Pairing> Pairings { get; set; } = [];
+    /// <summary>The messages of each WhatsApp number, for the WhatsApp Web stand-in.</summary>
+    public Dictionary<string, List<WaMessage>> WhatsApp { get; set; } = [];
     /// <summary>A device's own plan and usage, kept while tests set theirs.</summary>
     public Dictionary<string, DevicePlan> TestBackups { get; set; } = [];
 
