@@ -33,7 +33,7 @@ public class AccountTests
             Ui.Click(form, "SOLNEBEX hesabına giriş yap");
             await Ui.Until(() => AccountLine(form).StartsWith("Bağlantı kodu: "));
             Assert.Matches("^Bağlantı kodu: [0-9A-F]{6} • ", AccountLine(form));
-            try { await Ui.Until(() => form.IsDisposed || !form.Visible, 30); } catch { Console.WriteLine("DEBUG " + AccountLine(form) + " | " + Stand.Status(form) + " | " + MiningAccount.SessionToken + " | " + string.Join(",", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + ":" + f.Text))); throw; }
+            try { await Ui.Until(() => form.IsDisposed, 30); } catch { Console.WriteLine("DEBUG " + AccountLine(form) + " | " + Stand.Status(form) + " | " + MiningAccount.SessionToken + " | " + string.Join(",", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + ":" + f.Text))); throw; }
             Assert.NotEqual("", MiningAccount.SessionToken);
             Assert.Equal((await TenantConnection.Enroll("link", "", CancellationToken.None)).TenantId, SettingsStore.Load().TenantId);
         }
@@ -116,7 +116,7 @@ public class AccountTests
             });
             Ui.Click(form, "İşletme hesabına firma koduyla katıl");
             await joined;
-            await Ui.Until(() => form.IsDisposed || !form.Visible);
+            await Ui.Until(() => form.IsDisposed);
             Assert.Equal(business.TenantId, SettingsStore.Load().TenantId);
             form.Dispose();
         });
@@ -130,7 +130,7 @@ public class AccountTests
         {
             var form = await Stand.Open();
             Ui.Click(form, "Hesaptan çıkış yap");
-            await Ui.Until(() => form.IsDisposed || !form.Visible);
+            await Ui.Until(() => form.IsDisposed);
             Assert.Equal("", MiningAccount.SessionToken);
             Assert.Equal("Kişisel çalışma alanı", SettingsStore.Load().TenantName);
             form.Dispose();

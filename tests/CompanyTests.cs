@@ -295,7 +295,7 @@ public class CompanyTests
         });
         Ui.Click(form, "Firma oluştur / firma koduna bağlan");
         await created;
-        await Ui.Until(() => form.IsDisposed || !form.Visible);
+        await Ui.Until(() => form.IsDisposed);
         form.Dispose();
         var settings = SettingsStore.Load();
         Assert.Equal("Yeni Şube", settings.TenantName);

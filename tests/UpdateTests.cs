@@ -46,7 +46,7 @@ public class UpdateTests
         var offer = Ui.MessageBox("Güncelleme mevcut", DialogResult.Yes);
         Ui.Click(form, "Güncellemeyi kontrol et");
         Assert.StartsWith("1.0.1 sürümü hazır.", await offer);
-        await Ui.Until(() => form.IsDisposed || !form.Visible);
+        await Ui.Until(() => form.IsDisposed);
         var installer = Path.Combine(SettingsStore.BaseFolder, "Updates", "RenteVel-Setup-1.0.1.exe");
         Assert.Equal(bytes, File.ReadAllBytes(installer));
         Assert.Contains("Güncelleme indiriliyor: %100", statuses);

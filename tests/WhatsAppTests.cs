@@ -67,6 +67,8 @@ public class WhatsAppTests
         Assert.Equal("Merhaba, yeni kampanyamız", sent[0].Text);
         Assert.StartsWith(PromotionNotice.Text("https://subscriptions.example/tanitim/abone/?f="), sent[1].Text);
         Assert.Equal(1, Stand.Saved(form).Single().WhatsAppCount);
+        // The demo's one WhatsApp send is used.
+        Assert.All(Ui.All(form).OfType<Button>().Where(b => b.Text.Contains("WhatsApp")), b => Assert.False(b.Enabled));
     });
 
     [Fact]

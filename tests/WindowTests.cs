@@ -1,0 +1,205 @@
+namespace RenteVel.Tests;
+
+/// <summary>
+/// The main window's jobs that run on the program's own code.
+/// </summary>
+[Collection("stand-in")]
+public class WindowTests
+{
+    static Business Row(string name, string website = "") => new() { Name = name, Website = website, Source = "Google Maps" };
+
+    [Fact]
+    public Task SelectAllAndClearSelectionOnBothLists() => Ui.Run(async () =>
+    {
+        var settings = await Stand.Company();
+        await Stand.Seed(settings, Row("Kayıt 1"), Row("Kayıt 2"));
+        using var form = await Stand.Open();
+        Stand.Rows(form).Add(Row("A"));
+        Stand.Rows(form).Add(Row("B"));
+        await Stand.Job(form, "Tümü seç");
+        Assert.All(Stand.Rows(form), x => Assert.True(x.Selected));
+        await Stand.Job(form, "Seçimi kaldır");
+        Assert.All(Stand.Rows(form), x => Assert.False(x.Selected));
+        await Stand.Job(form, "Toplu seç", "Kayıtlar");
+        Assert.Equal(2, Stand.Saved(form).Count(x => x.Selected));
+        await Stand.Job(form, "Seçimi kaldır", "Kayıtlar");
+        Assert.All(Stand.Saved(form), x => Assert.False(x.Selected));
+    });
+
+    [Fact]
+    public Task BulkConsentIsSetOnTickedRowsAndStaysPendingOnRecords() => Ui.Run(async () =>
+    {
+        var settings = await Stand.Company();
+        await Stand.Seed(settings, Row("Kayıt"));
+        using var form = await Stand.Open();
+        var none = Ui.MessageBox("İşlem tamamlanamadı");
+        Ui.Click(form, "Toplu WhatsApp seç");
+        Assert.Equal("Önce Tümü seç veya Seç sütunuyla işletmeleri seçin.", await none);
+        Stand.Rows(form).Add(Row("Seçili"));
+        Stand.Rows(form).Add(Row("Seçilmemiş"));
+        Stand.Rows(form)[0].Selected = true;
+        await Stand.Job(form, "Toplu WhatsApp seç");
+        await Stand.Job(form, "Toplu mail seç");
+        Assert.Equal([(true, true), (false, false)], Stand.Rows(form).Select(x => (x.WhatsAppConsent, x.EmailConsent)));
+        await Stand.Show(form, "Kayıtlar");
+        Stand.Saved(form).Single().Selected = true;
+        await Stand.Job(form, "Toplu mail seç", "Kayıtlar");
+        await Stand.Job(form, "Ortak kayıtları yenile", "Kayıtlar");
+        Assert.True(Stand.Saved(form).Single().EmailConsent);
+        Assert.False((await Stand.Records(settings)).Single().EmailConsent);
+    });
+
+    [Fact]
+    public Task ChooseEmailOffersFoundAddressesAndAcceptsOnlyABareAddress() => Ui.Run(async () =>
+    {
+        await Stand.Company();
+        using var form = await Stand.Open();
+        var row = Row("Adresli");
+        row.FoundEmails = "info@adresli.example; satis@adresli.example";
+        Stand.Rows(form).Add(row);
+        var grid = Ui.Private<DataGridView>(form, "grid");
+        grid.CurrentCell = grid.Rows[0].Cells[3];
+        var chosen = Ui.WhenOpen(f => f.Text == "E-posta adresini seç", async dialog =>
+        {
+            var address = Ui.All(dialog).OfType<ComboBox>().Single();
+            Assert.Equal(["info@adresli.example", "satis@adresli.example"], address.Items.Cast<string>());
+            foreach (var wrong in new[] { "Ali Veli <ali@adresli.example>", "ali@" })
+            {
+                address.Text = wrong;
+                var refused = Ui.MessageBox("RenteVel");
+                Ui.Click(dialog, "Bu adresi kullan");
+                Assert.Equal("Geçerli bir e-posta adresi yazın.", await refused);
+            }
+            address.Text = "ali@adresli.example";
+            Ui.Click(dialog, "Bu adresi kullan");
+            await Ui.Until(() => !dialog.Visible);
+        });
+        Ui.Click(form, "E-posta adresini seç");
+        await chosen;
+        Assert.Equal("ali@adresli.example", row.Email);
+    });
+
+    [Fact]
+    public Task ClearListEmptiesTheSearchResults() => Ui.Run(async () =>
+    {
+        await Stand.Company();
+        using var form = await Stand.Open();
+        Stand.Rows(form).Add(Row("Geçici"));
+        await Stand.Job(form, "Listeyi temizle");
+        Assert.Empty(Stand.Rows(form));
+        Assert.Equal("Sonuçlar bellekten temizlendi.", Stand.Status(form));
+    });
+
+    [Fact]
+    public Task FindEmailsSkipsRowsWithoutWebsiteAndNeverReadsThisMachineOrThePrivateNetwork() => Ui.Run(async () =>
+    {
+        var settings = await Stand.Company();
+        await Stand.Seed(settings, Row("Sitesiz kayıt"));
+        using var form = await Stand.Open();
+        foreach (var row in new[] { Row("Sitesiz"), Row("Yerel", "https://subscriptions.example/"), Row("Ofis ağı", "http://192.168.1.10/") })
+            Stand.Rows(form).Add(row);
+        await Stand.Job(form, "Tümü seç");
+        await Stand.Job(form, "Seçilenlerin e-postalarını bul");
+        Assert.Equal(["Web sitesi yok; atlandı", "Web sitesi okunamadı", "Web sitesi okunamadı"], Stand.Rows(form).Select(x => x.Status));
+        Assert.Equal("2 işletme tarandı; 0 işletmede e-posta bulundu. 1 web sitesi olmayan işletme atlandı. Adresler yalnızca bellekte.", Stand.Status(form));
+        await Stand.Job(form, "Toplu seç", "Kayıtlar");
+        await Stand.Job(form, "E-postaları bul", "Kayıtlar");
+        Assert.Equal("Seçilen işletmelerin web sitesi yok; taranacak adres bulunamadı.", Stand.Status(form));
+    });
+
+    [Fact]
+    public Task LanguageSwitchesToEnglishAndBackAtOnceAndAfterARestart() => Ui.Run(async () =>
+    {
+        await Stand.Company();
+        var form = await Stand.Open();
+        Ui.Private<ComboBox>(form, "language").SelectedIndex = 1;
+        await Stand.Job(form, "Ayarları kaydet");
+        Assert.Equal("Campaign and company email settings saved.", Stand.Status(form));
+        Assert.Equal("Settings", Ui.Find<TabPage>(form, "Settings").Text);
+        Assert.Contains(Ui.Private<DataGridView>(form, "grid").Columns.Cast<DataGridViewColumn>(), c => c.HeaderText == "Business");
+        using (var dialog = new CompanyDialog(true)) Assert.Equal("Join with company code", Ui.Find<Button>(dialog, "Join with company code").Text);
+        form.Close();
+        form.Dispose();
+        using var restarted = await Stand.Open();
+        Assert.Equal("Records", Ui.Find<TabPage>(restarted, "Records").Text);
+        Ui.Private<ComboBox>(restarted, "language").SelectedIndex = 0;
+        await Stand.Job(restarted, "Save settings");
+        Assert.Equal("Tanıtım ve firmanızın e-posta ayarları kaydedildi.", Stand.Status(restarted));
+        Ui.Find<TabPage>(restarted, "Kayıtlar");
+        Ui.Find<Button>(restarted, "Ayarları kaydet");
+        Assert.Contains(Ui.Private<DataGridView>(restarted, "grid").Columns.Cast<DataGridViewColumn>(), c => c.HeaderText == "İşletme");
+    });
+
+    [Fact]
+    public Task ThemeSwitchRecoloursTheWindow() => Ui.Run(async () =>
+    {
+        await Stand.Company();
+        using var form = await Stand.Open();
+        var settingsPage = Ui.Find<TabPage>(form, "Ayarlar");
+        foreach (var (index, window) in new[] { (2, Color.FromArgb(17, 24, 39)), (1, Color.FromArgb(245, 247, 251)), (0, Color.FromArgb(245, 247, 251)) })
+        {
+            Ui.Private<ComboBox>(form, "theme").SelectedIndex = index;
+            await Stand.Job(form, "Ayarları kaydet");
+            Assert.Equal(window.ToArgb(), settingsPage.BackColor.ToArgb());
+        }
+        Assert.Equal("system", SettingsStore.Load().Theme);
+    });
+
+    [Fact]
+    public Task CampaignFileIsChosenWithAThumbnailOrRefusedAndRemoved() => Ui.Run(async () =>
+    {
+        await Stand.Company();
+        using var form = await Stand.Open();
+        var attachment = Ui.Private<Dictionary<string, TextBox>>(form, "fields")["Attachment"];
+        var thumbnail = Ui.All(Ui.Find<TabPage>(form, "Ayarlar")).OfType<PictureBox>().Single();
+        string File(string name, int size = 0)
+        {
+            var path = Path.Combine(SettingsStore.BaseFolder, name);
+            if (size > 0) System.IO.File.WriteAllBytes(path, new byte[size]);
+            else if (name.EndsWith(".pdf")) PreviewTests.WritePdf(path, "Kampanya");
+            else using (var bitmap = new Bitmap(30, 20)) bitmap.Save(path, System.Drawing.Imaging.ImageFormat.Png);
+            return path;
+        }
+        async Task Choose(string path)
+        {
+            var picked = Ui.WhenOpen(f => f.Text == "Open" && f.GetType().Name == "DialogForm", dialog =>
+            {
+                Ui.All(dialog).OfType<ComboBox>().Single(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+                Ui.Click(dialog, "Open");
+                return Task.CompletedTask;
+            });
+            Ui.Click(form, "Dosya seç");
+            await picked;
+        }
+        var png = File("kampanya.png");
+        await Choose(png);
+        Assert.Equal(png, attachment.Text);
+        Assert.True(thumbnail.Visible);
+        Assert.Equal(new Size(30, 20), thumbnail.Image.Size);
+        var pdf = File("kampanya.pdf");
+        await Choose(pdf);
+        Assert.Equal(pdf, attachment.Text);
+        Assert.False(thumbnail.Visible);
+        var refused = Ui.MessageBox("İşlem tamamlanamadı");
+        await Choose(File("buyuk.png", 5 * 1024 * 1024 + 1));
+        Assert.Equal("Tanıtım dosyası JPEG, PNG veya PDF olmalı ve en çok 5 MB olmalıdır.", await refused);
+        Assert.Equal(pdf, attachment.Text);
+        await Stand.Job(form, "Dosyayı kaldır");
+        Assert.Equal("", attachment.Text);
+    });
+
+    [Fact]
+    public Task WhatsAppButtonsAndTabFollowThePlan() => Ui.Run(async () =>
+    {
+        await Stand.Company("premium", email: 10, wa: 0);
+        using var form = await Stand.Open();
+        var whatsApp = Ui.All(form).OfType<Button>().Where(b => b.Text.Contains("WhatsApp")).ToList();
+        Assert.Equal(6, whatsApp.Count);
+        Assert.All(whatsApp, b => Assert.False(b.Enabled));
+        Assert.False(Ui.Find<TabPage>(form, "WhatsApp Web").Enabled);
+        await Stand.Plan("enterprise", wa: 10);
+        await Stand.Job(form, "Paket haklarını yenile");
+        Assert.All(whatsApp, b => Assert.True(b.Enabled));
+        Assert.True(Ui.Find<TabPage>(form, "WhatsApp Web").Enabled);
+    });
+}
