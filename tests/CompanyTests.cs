@@ -46,6 +46,16 @@ public class CompanyTests
     }
 
     [Fact]
+    public Task SyncTimerLoadsWhatAnotherDeviceSavedEveryThirtySeconds() => Ui.Run(async () =>
+    {
+        var settings = await Stand.Company();
+        using var form = await Stand.Open();
+        await Stand.Seed(settings, Row("Zamanlayıcıyla gelen"));
+        await Ui.Until(() => Stand.Saved(form).Count == 1, 40);
+        Assert.StartsWith("Ortak kayıtlar güncel • 1 cihaz • ", Stand.Status(form));
+    });
+
+    [Fact]
     public async Task CheckConnectionSwitchSyncsWithTheSavedConnection()
     {
         var settings = await Stand.Company();
