@@ -120,7 +120,8 @@ public static class Company
             var sends = new Sends(tenant, plan, device, user, body);
             object result = Text(body["action"]) switch
             {
-                "entitlement" or "skip" => Skip(tenant, body),
+                "entitlement" => new { status = "ok" },
+                "skip" => Skip(tenant, body),
                 "profile" => new
                 {
                     TenantId = tenant.Id, tenant.FixedSender, tenant.SmtpHost, tenant.SmtpUser, tenant.SmtpPort,
@@ -149,8 +150,7 @@ public static class Company
 
     static object Skip(Tenant tenant, JsonObject body)
     {
-        if (Text(body["action"]) == "skip")
-            tenant.Skips.Add(new JsonObject { ["channel"] = Text(body["channel"]), ["reason"] = Text(body["reason"]), ["batch"] = Text(body["batch"]), ["record"] = Text(body["record"]?["Name"]) });
+        tenant.Skips.Add(new JsonObject { ["channel"] = Text(body["channel"]), ["reason"] = Text(body["reason"]), ["batch"] = Text(body["batch"]), ["record"] = Text(body["record"]?["Name"]) });
         return new { status = "ok" };
     }
 
@@ -232,6 +232,15 @@ public static class Company
         Preference? Preference(string channel, string recipient) => tenant.Preferences.FirstOrDefault(p => p.Token == State.Hmac(tenant.Key, channel + ":" + recipient));
         string RateKey(string channel) => (user.Length > 0 ? user : device) + ":" + channel;
 
+        /// <summary>
+        /// The recipient's personal page, in the format of Subscriptions.Link.
+        /// </summary>
+        string Link(string channel, string recipient)
+        {
+            var token = State.Hmac(tenant.Key, channel + ":" + recipient);
+            return BaseUrl.TrimEnd('/') + "/?" + (tenant.Id == "solnebex" ? "" : "f=" + tenant.Id + "&") + "c=" + channel + "&t=" + token + "&s=" + State.Hmac(tenant.Key, "manage:" + channel + ":" + token);
+        }
+
         Attempt Own(params string[] outcomes)
         {
             var attempt = tenant.Attempts.FirstOrDefault(a => a.Id == Text(body["id"])) ?? throw new Refusal(404, "Gönderim kaydı bulunamadı.");
@@ -268,9 +277,7 @@ public static class Company
                 UserId = user, StartedUtc = DateTimeOffset.UtcNow, Campaign = campaign, OverrideReason = reason
             };
             tenant.Attempts.Add(attempt);
-            var token = State.Hmac(tenant.Key, Channel + ":" + recipient);
-            var link = BaseUrl.TrimEnd('/') + "/?" + (tenant.Id == "solnebex" ? "" : "f=" + tenant.Id + "&") + "c=" + Channel + "&t=" + token + "&s=" + State.Hmac(tenant.Key, "manage:" + Channel + ":" + token);
-            return new { status = "claimed", id = attempt.Id, link };
+            return new { status = "claimed", id = attempt.Id, link = Link(Channel, recipient) };
         }
 
         /// <summary>
@@ -324,13 +331,11 @@ public static class Company
                 return new { status = "skip", message = "Firmanın e-posta hesabı ayarlanmamış; e-posta gönderilmedi.", reason = "smtp" };
             }
             if (Start(attempt) is { } refusal) return new { status = "skip", message = refusal.Message, reason = refusal.Reason };
-            var token = State.Hmac(tenant.Key, "email:" + attempt.Recipient);
-            var link = BaseUrl.TrimEnd('/') + "/?" + (tenant.Id == "solnebex" ? "" : "f=" + tenant.Id + "&") + "c=email&t=" + token + "&s=" + State.Hmac(tenant.Key, "manage:email:" + token);
             var sender = tenant.FixedSender ? "tanitim@solnebex.example" : tenant.SmtpUser.Contains('@') ? tenant.SmtpUser : tenant.SmtpUser + "@" + tenant.SmtpHost;
             using var message = new MailMessage(sender, attempt.Recipient)
             {
                 Subject = Text(body["subject"]), SubjectEncoding = Encoding.UTF8, BodyEncoding = Encoding.UTF8,
-                Body = Text(body["description"]) + "\n\n--\nBu e-posta tanıtım amacıyla gönderilmiştir. Tanıtım e-postaları almak istemiyorsanız kişisel bağlantınızdan aboneliğinizi iptal edebilirsiniz: " + link
+                Body = Text(body["description"]) + "\n\n--\nBu e-posta tanıtım amacıyla gönderilmiştir. Tanıtım e-postaları almak istemiyorsanız kişisel bağlantınızdan aboneliğinizi iptal edebilirsiniz: " + Link("email", attempt.Recipient)
             };
             var attachment = Convert.FromBase64String(Text(body["attachment"]));
             if (attachment.Length > 0) message.Attachments.Add(new System.Net.Mail.Attachment(new MemoryStream(attachment), Text(body["attachmentName"])));

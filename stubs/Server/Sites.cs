@@ -40,8 +40,9 @@ public sealed class WaMessage
 public static class Sites
 {
     static readonly CultureInfo Turkish = new("tr-TR");
-    static List<BusinessData> Businesses => JsonNode.Parse(File.ReadAllText(Path.Combine(Program.Stubs, "businesses.json")))!["businesses"]
-        .Deserialize<List<BusinessData>>(new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
+    static readonly Lazy<List<BusinessData>> Data = new(() => JsonNode.Parse(File.ReadAllText(Path.Combine(Program.Stubs, "businesses.json")))!["businesses"]
+        .Deserialize<List<BusinessData>>(new JsonSerializerOptions(JsonSerializerDefaults.Web))!);
+    static List<BusinessData> Businesses => Data.Value;
     static string E(string text) => WebUtility.HtmlEncode(text);
     static string Slug(BusinessData b) => Uri.EscapeDataString(b.Name.Replace(' ', '-'));
 
