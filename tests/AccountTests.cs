@@ -33,7 +33,7 @@ public class AccountTests
             Ui.Click(form, "SOLNEBEX hesabına giriş yap");
             await Ui.Until(() => AccountLine(form).StartsWith("Bağlantı kodu: "));
             Assert.Matches("^Bağlantı kodu: [0-9A-F]{6} • ", AccountLine(form));
-            try { await Ui.Until(() => form.IsDisposed, 30); } catch { Console.WriteLine("DEBUG " + AccountLine(form) + " | " + Stand.Status(form) + " | " + MiningAccount.SessionToken + " | " + string.Join(",", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + ":" + f.Text))); throw; }
+            await Ui.Until(() => form.IsDisposed);
             Assert.NotEqual("", MiningAccount.SessionToken);
             Assert.Equal((await TenantConnection.Enroll("link", "", CancellationToken.None)).TenantId, SettingsStore.Load().TenantId);
         }
