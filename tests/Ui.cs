@@ -29,6 +29,8 @@ internal static class Ui
         {
             try { await body(); done.SetResult(true); }
             catch (Exception ex) { done.SetException(ex); }
+            // A window that a failed test left open would stand in the way of the next test.
+            finally { foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Close(); }
         }, null);
         return done.Task;
     }
@@ -61,12 +63,16 @@ internal static class Ui
     }
 
     /// <summary>
-    /// Waits for a (modal) form to open, checks it and closes it.
+    /// Waits for a (modal) form to open, checks it and closes it. Call it before the click that
+    /// opens the form.
     /// </summary>
     public static async Task WhenOpen(Func<Form, bool> match, Func<Form, Task> check, int seconds = 60)
     {
-        await Until(() => Application.OpenForms.Cast<Form>().Any(f => f.Visible && match(f)), seconds);
-        var form = Application.OpenForms.Cast<Form>().First(f => f.Visible && match(f));
+        // Only a form that opens from now on: one closing from an earlier step may still be listed.
+        var earlier = Application.OpenForms.Cast<Form>().ToList();
+        bool Opened(Form f) => f.Visible && !earlier.Contains(f) && match(f);
+        await Until(() => Application.OpenForms.Cast<Form>().Any(Opened), seconds);
+        var form = Application.OpenForms.Cast<Form>().First(Opened);
         try { await check(form); }
         finally { if (!form.IsDisposed && form.Visible) form.Close(); }
     }
