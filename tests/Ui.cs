@@ -22,8 +22,15 @@ internal static class Ui
         return ready.Task.Result;
     });
 
-    public static Task Run(Func<Task> body)
+    static bool stuck;
+
+    /// <summary>
+    /// Runs a test on the UI thread. A test that has not ended after five minutes fails, and so
+    /// does every later one at once, as the UI thread no longer answers.
+    /// </summary>
+    public static async Task Run(Func<Task> body)
     {
+        if (stuck) throw new InvalidOperationException("The UI thread has not answered since an earlier test.");
         var done = new TaskCompletionSource<bool>();
         Context.Value.Post(async _ =>
         {
@@ -32,7 +39,12 @@ internal static class Ui
             // A window that a failed test left open would stand in the way of the next test.
             finally { foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Close(); }
         }, null);
-        return done.Task;
+        if (await Task.WhenAny(done.Task, Task.Delay(TimeSpan.FromMinutes(5))) != done.Task)
+        {
+            stuck = true;
+            throw new TimeoutException("The test did not end within five minutes.");
+        }
+        await done.Task;
     }
 
     public static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));

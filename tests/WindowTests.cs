@@ -162,11 +162,13 @@ public class WindowTests
         }
         async Task Choose(string path)
         {
-            var picked = Ui.WhenOpen(f => f.Text == "Open" && f.GetType().Name == "DialogForm", dialog =>
+            var picked = Ui.WhenOpen(f => f.Text == "Open" && f.GetType().Name == "DialogForm", async dialog =>
             {
+                // Mono's dialog lists the folder in the background; a click meanwhile can hang it.
+                await Ui.Until(() => Ui.All(dialog).OfType<ListView>().Any(list => list.Items.Count > 0));
+                await Task.Delay(500);
                 Ui.All(dialog).OfType<ComboBox>().Single(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
                 Ui.Click(dialog, "Open");
-                return Task.CompletedTask;
             });
             Ui.Click(form, "Dosya seç");
             await picked;
