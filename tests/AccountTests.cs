@@ -37,14 +37,14 @@ public class AccountTests
             Assert.NotEqual("", MiningAccount.SessionToken);
             Assert.Equal((await TenantConnection.Enroll("link", "", CancellationToken.None)).TenantId, SettingsStore.Load().TenantId);
         }
-        finally { MiningAccount.Logout(); form.Dispose(); }
+        finally { MiningAccount.Logout(); }
     });
 
     [Fact]
     public Task RefreshPlanShowsTheDemoAllowance() => Ui.Run(async () =>
     {
         await Stand.Company();
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         await Stand.Job(form, "Paket haklarını yenile");
         Assert.Equal("Demo • E-posta: 0 / 0 • WhatsApp: 1 / 1 • Demo işletme hakkı: 5", AccountLine(form));
     });
@@ -60,7 +60,7 @@ public class AccountTests
             var start = JsonDocument.Parse(await (await Stand.Http.PostAsync("https://api.vendor.example/solvevanservice/api/mining/pair/start",
                 new StringContent(JsonSerializer.Serialize(new { fingerprint = other, deviceName = "DIZUSTU" }), Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync()).RootElement;
             await Stand.Http.GetStringAsync(start.GetProperty("url").GetString());
-            using var form = await Stand.Open();
+            var form = await Stand.Open();
             await Stand.Show(form, "Kayıtlar");
             var shown = Ui.WhenOpen<MiningDevicesDialog>(async dialog =>
             {
@@ -85,7 +85,7 @@ public class AccountTests
     public Task DevicesWithoutSessionShowsTheDemoView() => Ui.Run(async () =>
     {
         await Stand.Company();
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         await Stand.Show(form, "Kayıtlar");
         var shown = Ui.WhenOpen<MiningDevicesDialog>(dialog =>
         {
@@ -118,7 +118,6 @@ public class AccountTests
             await joined;
             await Ui.Until(() => form.IsDisposed);
             Assert.Equal(business.TenantId, SettingsStore.Load().TenantId);
-            form.Dispose();
         });
     });
 
@@ -133,7 +132,6 @@ public class AccountTests
             await Ui.Until(() => form.IsDisposed);
             Assert.Equal("", MiningAccount.SessionToken);
             Assert.Equal("Kişisel çalışma alanı", SettingsStore.Load().TenantName);
-            form.Dispose();
         });
     });
 
@@ -141,7 +139,7 @@ public class AccountTests
     public Task PackagesPageOpensInTheBrowser() => Ui.Run(async () =>
     {
         await Stand.Company();
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         File.Delete(Stand.BrowserLog);
         Ui.Click(form, "Paketleri sitede incele");
         await Ui.Until(() => Stand.Visited("https://www.products.example/?page=mining#mining-paketler"));
@@ -151,7 +149,7 @@ public class AccountTests
     public Task CancelStopsTheSignInWait() => Ui.Run(async () =>
     {
         await Stand.Company();
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         // The user opens the approval page but does not approve.
         Environment.SetEnvironmentVariable("BROWSER", "true");
         try

@@ -49,7 +49,7 @@ public class CompanyTests
     public Task SyncTimerLoadsWhatAnotherDeviceSavedEveryThirtySeconds() => Ui.Run(async () =>
     {
         var settings = await Stand.Company();
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         await Stand.Seed(settings, Row("Zamanlayıcıyla gelen"));
         await Ui.Until(() => Stand.Saved(form).Count == 1, 40);
         Assert.StartsWith("Ortak kayıtlar güncel • 1 cihaz • ", Stand.Status(form));
@@ -69,7 +69,7 @@ public class CompanyTests
     public Task SaveSelectedAddsTickedSearchRowsToTheSharedRecords() => Ui.Run(async () =>
     {
         var settings = await Stand.Company();
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         Stand.Rows(form).Add(Row("Kayıt A"));
         Stand.Rows(form).Add(Row("Kayıt B"));
         Stand.Rows(form)[1].Selected = false;
@@ -83,7 +83,7 @@ public class CompanyTests
     public Task RefreshSharedRecordsLoadsWhatAnotherDeviceSaved() => Ui.Run(async () =>
     {
         var settings = await Stand.Company();
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         await Stand.Show(form, "Kayıtlar");
         await Stand.Seed(settings, Row("Başka cihazdan"));
         Assert.Empty(Stand.Saved(form));
@@ -98,7 +98,7 @@ public class CompanyTests
         var record = Row("Düzenlenecek");
         record.EmailConsent = false;
         await Stand.Seed(settings, record);
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         await Stand.Show(form, "Kayıtlar");
         Stand.Saved(form).Single().Selected = true;
         await Stand.Job(form, "Toplu mail seç", "Kayıtlar");
@@ -112,7 +112,7 @@ public class CompanyTests
         var settings = await Stand.Company();
         await Stand.Seed(settings, Row("İptal eden"), Row("Abone kalan", "abone@ornek.example"));
         await Unsubscribe(settings, "email", Address);
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         await Stand.Show(form, "Kayıtlar");
         var listed = Ui.WhenOpen(f => f.Text == "Abonelik tercihleri", f =>
         {
@@ -135,7 +135,7 @@ public class CompanyTests
         var id = claim.GetProperty("id").GetString();
         await CompanyClient.Call(settings, "begin", new() { ["id"] = id }, CancellationToken.None);
         await CompanyClient.Call(settings, "finish", new() { ["id"] = id, ["outcome"] = "Uncertain" }, CancellationToken.None);
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         await Stand.Show(form, "Kayıtlar");
         var grid = Ui.Private<DataGridView>(form, "recordsGrid");
         grid.CurrentCell = grid.Rows[0].Cells[1];
@@ -157,7 +157,7 @@ public class CompanyTests
     public Task SaveSettingsStoresTheMailAccountAndTheConnectionTestPasses() => Ui.Run(async () =>
     {
         var settings = await Stand.Company();
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         var fields = Ui.Private<Dictionary<string, TextBox>>(form, "fields");
         fields["SmtpHost"].Text = "smtp.ornek.example";
         fields["SmtpUser"].Text = "tanitim@ornek.example";
@@ -174,7 +174,7 @@ public class CompanyTests
     public Task ConnectionTestReportsAnIncompleteMailAccount() => Ui.Run(async () =>
     {
         await Stand.Company();
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         var message = Ui.MessageBox("RenteVel");
         Ui.Click(form, "E-posta bağlantısını test et");
         Assert.Contains("e-posta hesabı eksik", await message);
@@ -184,7 +184,7 @@ public class CompanyTests
     public Task SyncMailSettingsTakesTheCompanyProfile() => Ui.Run(async () =>
     {
         var settings = await Stand.Company();
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         await CompanyClient.Call(settings, "smtp-save", new() { ["host"] = "mail.baska.example", ["user"] = "ofis@baska.example", ["port"] = "465", ["password"] = "x" }, CancellationToken.None);
         await Stand.Job(form, "E-posta ayarlarını eşitle");
         Assert.Equal("mail.baska.example", Ui.Private<Dictionary<string, TextBox>>(form, "fields")["SmtpHost"].Text);
@@ -195,13 +195,13 @@ public class CompanyTests
     public Task EmailSendingIsRefusedByTheDemoPlan() => Ui.Run(async () =>
     {
         await Campaign();
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         Stand.Rows(form).Add(Row("Demo"));
         var message = Ui.MessageBox("RenteVel");
         Ui.Click(form, "E-posta gönderimini başlat");
         Assert.Contains("Bu kanal için gönderim hakkınız bulunmuyor", await message);
         await Ui.Until(() => Stand.Idle(form));
-        Assert.Empty(Stand.Mails(DateTime.UtcNow.AddSeconds(-5)).Where(m => m.Contains(Address)));
+        Assert.DoesNotContain(Stand.Mails(DateTime.UtcNow.AddSeconds(-5)), m => m.Contains(Address));
     });
 
     [Fact]
@@ -209,7 +209,7 @@ public class CompanyTests
     {
         var since = DateTime.UtcNow;
         await Campaign("enterprise", email: 10);
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         Stand.Rows(form).Add(Row("Alıcı"));
         await Stand.Job(form, "E-posta gönderimini başlat");
         Assert.Equal("E-posta sunucusu kabul etti", Stand.Rows(form).Single().Status);
@@ -225,7 +225,7 @@ public class CompanyTests
     {
         var since = DateTime.UtcNow;
         await Campaign("enterprise", email: 10, wa: 10);
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         Stand.Rows(form).Add(Row("Sabit hatlı", phone: "0242 123 45 67"));
         await Stand.Job(form, "WhatsApp Web gönderimini başlat");
         Assert.Equal("Sabit hat; WhatsApp gönderimi atlandı • E-posta sunucusu kabul etti", Stand.Rows(form).Single().Status);
@@ -238,7 +238,7 @@ public class CompanyTests
         var since = DateTime.UtcNow;
         var settings = await Campaign("enterprise", email: 10);
         await Unsubscribe(settings, "email", Address);
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         Stand.Rows(form).Add(Row("İptal eden"));
         const string reason = "Müşterinin yazılı talebiyle bir defalık bilgilendirme";
         var dialog = Ui.WhenOpen(f => f.Text == "Gönderim istemeyen işletmeler", f =>
@@ -265,7 +265,7 @@ public class CompanyTests
         await Stand.Seed(settings, Row("Belirsiz", "belirsiz@ornek.example"));
         var claim = await CompanyClient.Call(settings, "claim", new() { ["channel"] = "email", ["record"] = Row("Belirsiz", "belirsiz@ornek.example"), ["campaign"] = "c", ["overrideRecipient"] = "belirsiz@ornek.example" }, CancellationToken.None);
         await CompanyClient.Call(settings, "begin", new() { ["id"] = claim.GetProperty("id").GetString() }, CancellationToken.None);
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         Stand.Rows(form).Add(Row("Alıcı"));
         await Stand.Job(form, "E-posta gönderimini başlat");
         Stand.Rows(form).Add(Row("Belirsiz", "belirsiz@ornek.example"));
@@ -281,7 +281,7 @@ public class CompanyTests
     {
         await Campaign("enterprise", email: 10);
         await Stand.Plan("enterprise", email: 10, interval: 60);
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         Stand.Rows(form).Add(Row("Birinci"));
         Stand.Rows(form).Add(Row("İkinci", "ikinci@ornek.example"));
         Ui.Click(form, "E-posta gönderimini başlat");
@@ -306,11 +306,10 @@ public class CompanyTests
         Ui.Click(form, "Firma oluştur / firma koduna bağlan");
         await created;
         await Ui.Until(() => form.IsDisposed);
-        form.Dispose();
         var settings = SettingsStore.Load();
         Assert.Equal("Yeni Şube", settings.TenantName);
         Assert.Matches("^FM(-[0-9A-F]{8}){4}$", settings.CompanyCode);
-        using var restarted = await Stand.Open();
+        var restarted = await Stand.Open();
         Ui.Click(restarted, "Firma kodunu kopyala");
         Assert.Equal(settings.CompanyCode, Clipboard.GetText());
     });

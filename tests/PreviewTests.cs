@@ -38,8 +38,7 @@ public class PreviewTests
         var png = Path.Combine(root, "campaign.png");
         using (var bitmap = new Bitmap(40, 30)) bitmap.Save(png, System.Drawing.Imaging.ImageFormat.Png);
         SettingsStore.Save(new Settings { Attachment = pdf });
-        using var form = new MainForm();
-        form.Show();
+        var form = await Stand.Open();
         // The preview is modal, so each check runs inside its message loop and closes it.
         var pdfShown = Ui.WhenOpen<CampaignPreview>(async preview =>
         {
@@ -57,6 +56,5 @@ public class PreviewTests
         });
         Ui.Click(form, "Tam ekran önizleme");
         await imageShown;
-        form.Close();
     });
 }

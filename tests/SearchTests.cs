@@ -19,7 +19,7 @@ public class SearchTests
     [Fact]
     public Task GoogleSearchStopsAtTheDemoAllowance() => Ui.Run(async () =>
     {
-        using var form = await Searching();
+        var form = await Searching();
         await Stand.Job(form, "Ara");
         Assert.Equal(5, Stand.Rows(form).Count);
         Assert.All(Stand.Rows(form), row => Assert.Equal("Google Maps", row.Source));
@@ -33,7 +33,7 @@ public class SearchTests
     [Fact]
     public Task YandexSearchScrollsForMoreAndFetchesDetailsFromEachOrganisation() => Ui.Run(async () =>
     {
-        using var form = await Searching("Yandex Maps", "enterprise");
+        var form = await Searching("Yandex Maps", "enterprise");
         await Stand.Job(form, "Ara");
         Assert.Equal(10, Stand.Rows(form).Count);
         var row = Stand.Rows(form).Single(x => x.Name == "Akdeniz Teknik Servis");
@@ -43,7 +43,7 @@ public class SearchTests
     [Fact]
     public Task ContinueReadsMoreAndStopEndsTheScan() => Ui.Run(async () =>
     {
-        using var form = await Searching(tier: "enterprise", limit: 5);
+        var form = await Searching(tier: "enterprise", limit: 5);
         await Stand.Job(form, "Ara");
         Assert.Equal(5, Stand.Rows(form).Count);
         await Stand.Job(form, "Taramaya devam");
@@ -58,7 +58,7 @@ public class SearchTests
     [Fact]
     public Task MapTabReadsTheVisibleResults() => Ui.Run(async () =>
     {
-        using var form = await Searching(tier: "enterprise", limit: 5);
+        var form = await Searching(tier: "enterprise", limit: 5);
         await Stand.Job(form, "Ara");
         await Stand.Job(form, "Ekrandaki sonuçları tara", "Harita tarayıcısı");
         Assert.Equal(10, Stand.Rows(form).Count);
@@ -67,7 +67,7 @@ public class SearchTests
     [Fact]
     public Task DetailsButtonFillsPhoneAndWebsiteOfTickedRows() => Ui.Run(async () =>
     {
-        using var form = await Searching();
+        var form = await Searching();
         Stand.Rows(form).Add(new Business { Name = "Akdeniz Teknik Servis", Source = "Google Maps", MapUrl = "https://www.google.com/maps/place/1-Akdeniz-Teknik-Servis/", Selected = true });
         Stand.Rows(form).Add(new Business { Name = "Falez Teknik Destek", Source = "Google Maps", MapUrl = "https://www.google.com/maps/place/7-Falez-Teknik-Destek/" });
         await Stand.Job(form, "Telefon / web detaylarını getir");

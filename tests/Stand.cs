@@ -66,6 +66,7 @@ internal static class Stand
     public static async Task<MainForm> Open()
     {
         var form = new MainForm();
+        Ui.Opened.Add(form);
         form.Show();
         await Ui.Until(() => Idle(form));
         return form;

@@ -25,6 +25,11 @@ internal static class Ui
     static bool stuck;
 
     /// <summary>
+    /// The main windows a test opened; they are closed when it ends.
+    /// </summary>
+    public static readonly List<Form> Opened = [];
+
+    /// <summary>
     /// Runs a test on the UI thread. A test that has not ended after five minutes fails, and so
     /// does every later one at once, as the UI thread no longer answers.
     /// </summary>
@@ -34,10 +39,19 @@ internal static class Ui
         var done = new TaskCompletionSource<bool>();
         Context.Value.Post(async _ =>
         {
-            try { await body(); done.SetResult(true); }
-            catch (Exception ex) { done.SetException(ex); }
-            // A window that a failed test left open would stand in the way of the next test.
-            finally { foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Close(); }
+            Exception? failure = null;
+            try { await body(); }
+            catch (Exception ex) { failure = ex; }
+            // Closes what the test opened, as a user does (a window that is only disposed would keep
+            // its timers), and what a failed test left open, which would stand in the way of the next.
+            foreach (var form in Application.OpenForms.Cast<Form>().Concat(Opened).Distinct().ToList())
+            {
+                // Closing is refused while a job runs, which it stops.
+                for (var tries = 0; tries < 100 && !form.IsDisposed && form.Visible; tries++) { form.Close(); await Task.Delay(100); }
+                form.Dispose();
+            }
+            Opened.Clear();
+            if (failure == null) done.SetResult(true); else done.SetException(failure);
         }, null);
         if (await Task.WhenAny(done.Task, Task.Delay(TimeSpan.FromMinutes(5))) != done.Task)
         {

@@ -28,7 +28,7 @@ public class UpdateTests
     public Task CheckReportsTheCurrentVersion() => Ui.Run(() => Published(async () =>
     {
         await Stand.Company();
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         Publish("1.0.0");
         var message = Ui.MessageBox("RenteVel");
         Ui.Click(form, "Güncellemeyi kontrol et");
@@ -51,7 +51,6 @@ public class UpdateTests
         Assert.Equal(bytes, File.ReadAllBytes(installer));
         Assert.Contains("Güncelleme indiriliyor: %100", statuses);
         await Ui.Until(() => Stand.Visited(installer));
-        form.Dispose();
     }));
 
     [Fact]

@@ -37,7 +37,7 @@ public class WhatsAppTests
     public Task OpenChatShowsTheBusinessChat() => Ui.Run(async () =>
     {
         await Stand.Company();
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         Stand.Rows(form).Add(Row("Akdeniz Teknik Servis", "0532 410 11 01"));
         var grid = Ui.Private<DataGridView>(form, "grid");
         grid.CurrentCell = grid.Rows[0].Cells[3];
@@ -58,7 +58,7 @@ public class WhatsAppTests
     {
         await Chat("905324101101", reset: true);
         await CompanyTests.Campaign();
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         Stand.Rows(form).Add(Row("Akdeniz Teknik Servis", "0532 410 11 01"));
         await Stand.Job(form, "WhatsApp Web gönderimini başlat");
         Assert.Equal("WhatsApp gönderimi doğrulandı", Stand.Rows(form).Single().Status);
@@ -80,7 +80,7 @@ public class WhatsAppTests
         settings.Attachment = Path.Combine(SettingsStore.BaseFolder, "kampanya.png");
         using (var bitmap = new Bitmap(60, 40)) bitmap.Save(settings.Attachment, System.Drawing.Imaging.ImageFormat.Png);
         SettingsStore.Save(settings);
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         foreach (var row in new[] { Row("Lara Klima Teknik", "0533 512 22 03"), Row("Konyaaltı Oto Elektrik", "0538 319 00 13"), Row("Konyaaltı Beyaz Eşya Teknik", "0242 229 33 02"), Row("Bilinmeyen", "0555 000 00 00") })
             Stand.Rows(form).Add(row);
         Ui.Click(form, "WhatsApp Web gönderimini başlat");
@@ -93,7 +93,7 @@ public class WhatsAppTests
         Assert.Equal(["kampanya.png", "", ""], sent.Select(m => m.File));
         Assert.Equal("Merhaba, yeni kampanyamız", sent[1].Text);
         Assert.StartsWith("Bilgilendirme: ", sent[2].Text);
-        Assert.Empty((await Chat("905383190013")).Where(m => m.Out));
+        Assert.DoesNotContain(await Chat("905383190013"), m => m.Out);
         Assert.Equal(1, Stand.Saved(form).Single(x => x.Name == "Lara Klima Teknik").WhatsAppCount);
     });
 }

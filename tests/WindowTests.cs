@@ -13,7 +13,7 @@ public class WindowTests
     {
         var settings = await Stand.Company();
         await Stand.Seed(settings, Row("Kayıt 1"), Row("Kayıt 2"));
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         Stand.Rows(form).Add(Row("A"));
         Stand.Rows(form).Add(Row("B"));
         await Stand.Job(form, "Tümü seç");
@@ -31,7 +31,7 @@ public class WindowTests
     {
         var settings = await Stand.Company();
         await Stand.Seed(settings, Row("Kayıt"));
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         var none = Ui.MessageBox("İşlem tamamlanamadı");
         Ui.Click(form, "Toplu WhatsApp seç");
         Assert.Equal("Önce Tümü seç veya Seç sütunuyla işletmeleri seçin.", await none);
@@ -53,7 +53,7 @@ public class WindowTests
     public Task ChooseEmailOffersFoundAddressesAndAcceptsOnlyABareAddress() => Ui.Run(async () =>
     {
         await Stand.Company();
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         var row = Row("Adresli");
         row.FoundEmails = "info@adresli.example; satis@adresli.example";
         Stand.Rows(form).Add(row);
@@ -83,7 +83,7 @@ public class WindowTests
     public Task ClearListEmptiesTheSearchResults() => Ui.Run(async () =>
     {
         await Stand.Company();
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         Stand.Rows(form).Add(Row("Geçici"));
         await Stand.Job(form, "Listeyi temizle");
         Assert.Empty(Stand.Rows(form));
@@ -95,7 +95,7 @@ public class WindowTests
     {
         var settings = await Stand.Company();
         await Stand.Seed(settings, Row("Sitesiz kayıt"));
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         foreach (var row in new[] { Row("Sitesiz"), Row("Yerel", "https://subscriptions.example/"), Row("Ofis ağı", "http://192.168.1.10/") })
             Stand.Rows(form).Add(row);
         await Stand.Job(form, "Tümü seç");
@@ -119,8 +119,8 @@ public class WindowTests
         Assert.Contains(Ui.Private<DataGridView>(form, "grid").Columns.Cast<DataGridViewColumn>(), c => c.HeaderText == "Business");
         using (var dialog = new CompanyDialog(true)) Assert.Equal("Join with company code", Ui.Find<Button>(dialog, "Join with company code").Text);
         form.Close();
-        form.Dispose();
-        using var restarted = await Stand.Open();
+        await Ui.Until(() => form.IsDisposed);
+        var restarted = await Stand.Open();
         Assert.Equal("Records", Ui.Find<TabPage>(restarted, "Records").Text);
         Ui.Private<ComboBox>(restarted, "language").SelectedIndex = 0;
         await Stand.Job(restarted, "Save settings");
@@ -134,7 +134,7 @@ public class WindowTests
     public Task ThemeSwitchRecoloursTheWindow() => Ui.Run(async () =>
     {
         await Stand.Company();
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         var settingsPage = Ui.Find<TabPage>(form, "Ayarlar");
         foreach (var (index, window) in new[] { (2, Color.FromArgb(17, 24, 39)), (1, Color.FromArgb(245, 247, 251)), (0, Color.FromArgb(245, 247, 251)) })
         {
@@ -149,7 +149,7 @@ public class WindowTests
     public Task CampaignFileIsChosenWithAThumbnailOrRefusedAndRemoved() => Ui.Run(async () =>
     {
         await Stand.Company();
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         var attachment = Ui.Private<Dictionary<string, TextBox>>(form, "fields")["Attachment"];
         var thumbnail = Ui.All(Ui.Find<TabPage>(form, "Ayarlar")).OfType<PictureBox>().Single();
         string File(string name, int size = 0)
@@ -194,7 +194,7 @@ public class WindowTests
     public Task WhatsAppButtonsAndTabFollowThePlan() => Ui.Run(async () =>
     {
         await Stand.Company("premium", email: 10, wa: 0);
-        using var form = await Stand.Open();
+        var form = await Stand.Open();
         var whatsApp = Ui.All(form).OfType<Button>().Where(b => b.Text.Contains("WhatsApp")).ToList();
         Assert.Equal(6, whatsApp.Count);
         Assert.All(whatsApp, b => Assert.False(b.Enabled));
