@@ -2,8 +2,9 @@
  * STAND-IN servers for RenteVel on this machine: one ASP.NET Core program on https://127.0.0.1:443
  * that answers, by host name, for the company's server package (subscriptions.example, see
  * Company.cs), the maker's sign-in, update and packages servers (Vendor.cs), and the map sites and
- * WhatsApp Web for the browser stand-in (Sites.cs). stubs/start builds and starts it with the stubs folder and its TLS folder as arguments; its state
- * lives in stubs/data.
+ * WhatsApp Web for the browser stand-in (Sites.cs). stubs/start builds and starts it with the stubs folder, its TLS folder and the folder of its state
+ * as arguments; the state stays outside the checkout, as a server's does, and the files it writes
+ * for a reader (outbox, releases) lie in stubs/data.
  */
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
@@ -25,6 +26,8 @@ public static class Program
 {
     public static string Stubs { get; private set; } = "";
     public static string Data => Path.Combine(Stubs, "data");
+    /// <summary>The folder of the saved state.</summary>
+    public static string Kept { get; private set; } = "";
     public static State State { get; private set; } = new();
     public static IConfiguration Settings { get; private set; } = null!;
     static readonly JsonSerializerOptions Reply = new();
@@ -32,6 +35,7 @@ public static class Program
     public static void Main(string[] args)
     {
         Stubs = Path.GetFullPath(args[0]);
+        Kept = Path.GetFullPath(args[2]);
         Directory.CreateDirectory(Data);
         State = State.Load();
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });

@@ -1,7 +1,8 @@
 /*
  * STAND-IN state: everything the stand-in servers know (companies with their records, send
  * attempts, recipient preferences, devices and mail profiles; device plans and usage; sign-in
- * accounts and sessions), kept in data/state.json so that it survives a restart.
+ * accounts and sessions), kept in state.json (in the folder stubs/start gives) so that it survives
+ * a restart.
  */
 using System.Security.Cryptography;
 using System.Text;
@@ -121,7 +122,7 @@ public sealed class State
     public Dictionary<string, DevicePlan> TestBackups { get; set; } = [];
 
     static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web) { WriteIndented = true };
-    static string File => Path.Combine(Program.Data, "state.json");
+    static string File => Path.Combine(Program.Kept, "state.json");
     public static State Load() => System.IO.File.Exists(File) ? JsonSerializer.Deserialize<State>(System.IO.File.ReadAllText(File), Options)! : new();
     public void Save()
     {
