@@ -253,7 +253,7 @@ public class CompanyTests
         await dialog;
         await Ui.Until(() => Stand.Idle(form));
         Assert.Single(Stand.Mails(since));
-        using var store = new RecordsStore(Path.Combine(Path.GetTempPath(), "RenteVelSeed-" + Guid.NewGuid().ToString("N")));
+        using var store = Stand.Store();
         await CompanyClient.Sync(settings, store, CancellationToken.None);
         Assert.EndsWith(reason, store.History(store.List().Single().RecordId).Single().DisplayOutcome);
     });

@@ -17,8 +17,7 @@ public sealed class StandInCollection : ICollectionFixture<StandInCollection.Own
     /// </summary>
     public sealed class OwnPlan : IDisposable
     {
-        public void Dispose() => Stand.Http.PostAsync("https://subscriptions.example/stub/device",
-            new StringContent(JsonSerializer.Serialize(new { device = CompanyClient.DeviceId, restore = true }), Encoding.UTF8, "application/json")).Wait();
+        public void Dispose() => Stand.Device(new { device = CompanyClient.DeviceId, restore = true }).Wait();
     }
 }
 
@@ -45,11 +44,11 @@ internal static class Stand
     /// <summary>
     /// A test's own call to the stand-in: this device's plan, with its usage cleared.
     /// </summary>
-    public static async Task Plan(string tier = "free", int email = 0, int wa = 1, bool team = false, bool owner = false, int interval = 0)
-    {
-        var body = JsonSerializer.Serialize(new { device = CompanyClient.DeviceId, tier, emailLimit = email, whatsappLimit = wa, team, isOwner = owner, reset = true, intervalSeconds = interval });
-        (await Http.PostAsync("https://subscriptions.example/stub/device", new StringContent(body, Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
-    }
+    public static async Task Plan(string tier = "free", int email = 0, int wa = 1, bool team = false, bool owner = false, int interval = 0) =>
+        (await Device(new { device = CompanyClient.DeviceId, tier, emailLimit = email, whatsappLimit = wa, team, isOwner = owner, reset = true, intervalSeconds = interval })).EnsureSuccessStatusCode();
+
+    public static Task<HttpResponseMessage> Device(object body) =>
+        Http.PostAsync("https://subscriptions.example/stub/device", new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json"));
 
     /// <summary>
     /// A new company for one test, active in a fresh settings folder, on the given plan.
@@ -107,16 +106,18 @@ internal static class Stand
     /// </summary>
     public static async Task Seed(Settings settings, params Business[] records)
     {
-        using var store = new RecordsStore(Path.Combine(Path.GetTempPath(), "RenteVelSeed-" + Guid.NewGuid().ToString("N")));
+        using var store = Store();
         await CompanyClient.Sync(settings, store, CancellationToken.None, [.. records]);
     }
 
     public static async Task<List<Business>> Records(Settings settings)
     {
-        using var store = new RecordsStore(Path.Combine(Path.GetTempPath(), "RenteVelSeed-" + Guid.NewGuid().ToString("N")));
+        using var store = Store();
         await CompanyClient.Sync(settings, store, CancellationToken.None);
         return store.List();
     }
+
+    public static RecordsStore Store() => new(Path.Combine(Path.GetTempPath(), "RenteVelSeed-" + Guid.NewGuid().ToString("N")));
 
     public static string[] Mails(DateTime since) => Directory.Exists(Outbox)
         ? Directory.GetFiles(Outbox, "*.eml").Where(f => File.GetLastWriteTimeUtc(f) >= since).Select(File.ReadAllText).ToArray() : [];

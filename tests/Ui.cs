@@ -83,7 +83,7 @@ internal static class Ui
         {
             if (waited > seconds * 1000)
                 throw new TimeoutException("The window did not reach the expected state. Open: " + string.Join(" | ", Application.OpenForms.Cast<Form>().Select(f =>
-                    f.Text + (f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(f) is string text ? ": " + text : ""))));
+                    f.Text + (MessageText(f) is string text ? ": " + text : ""))));
             await Task.Delay(100);
         }
     }
@@ -113,12 +113,18 @@ internal static class Ui
         var text = "";
         await WhenOpen(f => f.GetType().Name == "MessageBoxForm" && f.Text == caption, box =>
         {
-            text = (string)box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(box);
+            text = MessageText(box)!;
             box.DialogResult = answer;
             return Task.CompletedTask;
         }, seconds);
         return text;
     }
+
+    /// <summary>
+    /// The text of Mono's message box, or null for another form.
+    /// </summary>
+    static string? MessageText(Form form) =>
+        form.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(form) as string;
 
     public static T Private<T>(object owner, string name) =>
         (T)owner.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(owner);

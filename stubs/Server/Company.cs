@@ -43,9 +43,7 @@ public static class Company
             throw new Refusal(400, "Cihaz kimliği doğrulanamadı.");
         var token = context.Request.Headers["X-Mining-Session"].ToString();
         if (token.Length == 0) return (fingerprint[..32], "");
-        var account = State.SessionAccount(token) ?? throw new Refusal(401, "Bu cihazın SOLNEBEX oturumu kapatıldı veya süresi doldu. Yeniden giriş yapın.", "mining_session_revoked");
-        account.Sessions.First(s => s.Token == token).LastSeenUtc = DateTimeOffset.UtcNow;
-        return (fingerprint[..32], account.Id);
+        return (fingerprint[..32], State.Session(token).Id);
     }
 
     static object Connection(Tenant tenant, DevicePlan plan, string user) => new
@@ -170,9 +168,11 @@ public static class Company
         version = 2, tenantId = tenant.Id, revision = tenant.Revision, preferenceRevision = tenant.PreferenceRevision,
         records = tenant.Records,
         attempts = tenant.Attempts.Select(a => new { a.Id, a.RecordId, a.Channel, a.Recipient, a.Outcome, a.DeviceName, a.UserId, a.StartedUtc, a.OverrideReason }),
-        subscriptions = tenant.Preferences.Select(p => new { token = p.Token, channel = p.Channel, blocked = p.Blocked, revision = p.Revision }),
+        subscriptions = Subscriptions(tenant),
         devices = tenant.Devices
     };
+
+    static IEnumerable<object> Subscriptions(Tenant tenant) => tenant.Preferences.Select(p => new { token = p.Token, channel = p.Channel, blocked = p.Blocked, revision = p.Revision });
 
     static object Save(Tenant tenant, JsonObject body)
     {
@@ -229,7 +229,8 @@ public static class Company
         int Remaining(string channel) => channel == "wa" ? plan.WhatsappLimit - plan.WhatsappUsed : plan.EmailLimit - plan.EmailUsed;
         const string NoQuota = "Bu kanal için gönderim hakkınız bulunmuyor. Paket ve günlük haklarınızı kontrol edin.";
         static string Unsubscribed(string channel) => channel == "wa" ? "Tekrar WhatsApp mesajı gönderilmesini istemiyor" : "Tekrar mail gönderilmesini istemiyor";
-        Preference? Preference(string channel, string recipient) => tenant.Preferences.FirstOrDefault(p => p.Token == State.Hmac(tenant.Key, channel + ":" + recipient));
+        string Token(string channel, string recipient) => State.Hmac(tenant.Key, channel + ":" + recipient);
+        Preference? Preference(string channel, string recipient) => tenant.Preferences.FirstOrDefault(p => p.Token == Token(channel, recipient));
         string RateKey(string channel) => (user.Length > 0 ? user : device) + ":" + channel;
 
         /// <summary>
@@ -237,7 +238,7 @@ public static class Company
         /// </summary>
         string Link(string channel, string recipient)
         {
-            var token = State.Hmac(tenant.Key, channel + ":" + recipient);
+            var token = Token(channel, recipient);
             return BaseUrl.TrimEnd('/') + "/?" + (tenant.Id == "solnebex" ? "" : "f=" + tenant.Id + "&") + "c=" + channel + "&t=" + token + "&s=" + State.Hmac(tenant.Key, "manage:" + channel + ":" + token);
         }
 
@@ -353,7 +354,7 @@ public static class Company
         lock (State)
         {
             var tenant = Authorize(context);
-            return new { version = 1, revision = tenant.PreferenceRevision, subscriptions = tenant.Preferences.Select(p => new { token = p.Token, channel = p.Channel, blocked = p.Blocked, revision = p.Revision }) };
+            return new { version = 1, revision = tenant.PreferenceRevision, subscriptions = Subscriptions(tenant) };
         }
     }
 

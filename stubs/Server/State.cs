@@ -149,6 +149,15 @@ public sealed class State
         discoveryRemaining = plan.Tier == "free" ? Math.Max(0, 5 - plan.Discovered.Count) : 0, userId, quotaDay = plan.Tier == "free" ? "" : plan.QuotaDay
     };
 
-    /// <summary>The account of a sign-in session token, or null for an unknown or revoked one.</summary>
-    public Account? SessionAccount(string token) => Accounts.Values.FirstOrDefault(a => a.Sessions.Any(s => s.Token == token));
+    /// <summary>
+    /// The account of a sign-in session token, whose session is seen now; an unknown or revoked
+    /// token is refused.
+    /// </summary>
+    public Account Session(string token)
+    {
+        var account = Accounts.Values.FirstOrDefault(a => a.Sessions.Any(s => s.Token == token))
+            ?? throw new Refusal(401, "Bu cihazın SOLNEBEX oturumu kapatıldı veya süresi doldu. Yeniden giriş yapın.", "mining_session_revoked");
+        account.Sessions.First(s => s.Token == token).LastSeenUtc = DateTimeOffset.UtcNow;
+        return account;
+    }
 }

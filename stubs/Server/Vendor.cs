@@ -52,8 +52,7 @@ public static class Vendor
             else
             {
                 var token = context.Request.Headers["X-Mining-Session"].ToString();
-                var account = State.SessionAccount(token) ?? throw new Refusal(401, "Bu cihazın SOLNEBEX oturumu kapatıldı veya süresi doldu. Yeniden giriş yapın.", "mining_session_revoked");
-                account.Sessions.First(s => s.Token == token).LastSeenUtc = DateTimeOffset.UtcNow;
+                var account = State.Session(token);
                 if (route == "mining/sessions/revoke-others") account.Sessions.RemoveAll(s => s.Device != device);
                 else if (route == "mining/sessions/logout") account.Sessions.RemoveAll(s => s.Token == token);
                 else if (route != "mining/sessions/list") throw new Refusal(404, "Bilinmeyen işlem.");
