@@ -50,36 +50,6 @@ public class WindowTests
     });
 
     [Fact]
-    public Task ChooseEmailOffersFoundAddressesAndAcceptsOnlyABareAddress() => Ui.Run(async () =>
-    {
-        await Stand.Company();
-        var form = await Stand.Open();
-        var row = Row("Adresli");
-        row.FoundEmails = "info@adresli.example; satis@adresli.example";
-        Stand.Rows(form).Add(row);
-        var grid = Ui.Private<DataGridView>(form, "grid");
-        grid.CurrentCell = grid.Rows[0].Cells[3];
-        var chosen = Ui.WhenOpen(f => f.Text == "E-posta adresini seç", async dialog =>
-        {
-            var address = Ui.All(dialog).OfType<ComboBox>().Single();
-            Assert.Equal(["info@adresli.example", "satis@adresli.example"], address.Items.Cast<string>());
-            foreach (var wrong in new[] { "Ali Veli <ali@adresli.example>", "ali@" })
-            {
-                address.Text = wrong;
-                var refused = Ui.MessageBox("RenteVel");
-                Ui.Click(dialog, "Bu adresi kullan");
-                Assert.Equal("Geçerli bir e-posta adresi yazın.", await refused);
-            }
-            address.Text = "ali@adresli.example";
-            Ui.Click(dialog, "Bu adresi kullan");
-            await Ui.Until(() => !dialog.Visible);
-        });
-        Ui.Click(form, "E-posta adresini seç");
-        await chosen;
-        Assert.Equal("ali@adresli.example", row.Email);
-    });
-
-    [Fact]
     public Task ClearListEmptiesTheSearchResults() => Ui.Run(async () =>
     {
         await Stand.Company();
@@ -91,21 +61,58 @@ public class WindowTests
     });
 
     [Fact]
-    public Task FindEmailsSkipsRowsWithoutWebsiteAndNeverReadsThisMachineOrThePrivateNetwork() => Ui.Run(async () =>
+    public Task FindEmailsReadsTheContactPagesOfFoundBusinessesAndChooseEmailTakesABareAddress() => Ui.Run(async () =>
     {
         var settings = await Stand.Company();
-        await Stand.Seed(settings, Row("Sitesiz kayıt"));
+        await Stand.Seed(settings, Row("Akdeniz Teknik Servis", "https://akdenizteknik.example.com"));
         var form = await Stand.Open();
-        foreach (var row in new[] { Row("Sitesiz"), Row("Yerel", "https://subscriptions.example/"), Row("Ofis ağı", "http://192.168.1.10/") })
-            Stand.Rows(form).Add(row);
+        Ui.Private<TextBox>(form, "query").Text = "teknik";
+        await Stand.Job(form, "Ara");
+        // A site on this machine or on the office network is never read.
+        Stand.Rows(form).Add(Row("Yerel", "https://subscriptions.example/"));
+        Stand.Rows(form).Add(Row("Ofis ağı", "http://192.168.1.10/"));
         await Stand.Job(form, "Tümü seç");
         await Stand.Job(form, "Seçilenlerin e-postalarını bul");
-        Assert.Equal(["Web sitesi yok; atlandı", "Web sitesi okunamadı", "Web sitesi okunamadı"], Stand.Rows(form).Select(x => x.Status));
-        Assert.Equal("2 işletme tarandı; 0 işletmede e-posta bulundu. 1 web sitesi olmayan işletme atlandı. Adresler yalnızca bellekte.", Stand.Status(form));
+        Assert.Equal(["1 e-posta bulundu; kontrol edin", "1 e-posta bulundu; kontrol edin", "Web sitesi yok; atlandı", "Taranan sayfalarda e-posta yok", "Web sitesi yok; atlandı",
+            "Web sitesi okunamadı", "Web sitesi okunamadı"], Stand.Rows(form).Select(x => x.Status));
+        Assert.Equal("info@konyaaltiteknik.example.com", Stand.Rows(form)[1].FoundEmails);
+        Assert.Equal("5 işletme tarandı; 2 işletmede e-posta bulundu. 2 web sitesi olmayan işletme atlandı. Adresler yalnızca bellekte.", Stand.Status(form));
+        await Choose(form, "grid", 0, "info@akdenizteknik.example.com", wrong: true);
+        Assert.Equal("info@akdenizteknik.example.com", Stand.Rows(form)[0].Email);
+
         await Stand.Job(form, "Toplu seç", "Kayıtlar");
         await Stand.Job(form, "E-postaları bul", "Kayıtlar");
-        Assert.Equal("Seçilen işletmelerin web sitesi yok; taranacak adres bulunamadı.", Stand.Status(form));
+        Assert.Equal("1 işletme tarandı; 1 işletmede e-posta bulundu. 0 web sitesi olmayan işletme atlandı. Adresler yalnızca bellekte.", Stand.Status(form));
+        await Choose(form, "recordsGrid", 0, "info@akdenizteknik.example.com");
+        Assert.Equal("info@akdenizteknik.example.com", Stand.Saved(form).Single().Email);
     });
+
+    /// <summary>
+    /// Chooses the only found address of a row in the dialog; wrong first types what is not a bare
+    /// address, which the dialog refuses.
+    /// </summary>
+    static async Task Choose(MainForm form, string gridName, int row, string found, bool wrong = false)
+    {
+        var grid = Ui.Private<DataGridView>(form, gridName);
+        grid.CurrentCell = grid.Rows[row].Cells[3];
+        var chosen = Ui.WhenOpen(f => f.Text == "E-posta adresini seç", async dialog =>
+        {
+            var address = Ui.All(dialog).OfType<ComboBox>().Single();
+            Assert.Equal([found], address.Items.Cast<string>());
+            foreach (var text in wrong ? new[] { "Ali Veli <" + found + ">", "ali@" } : [])
+            {
+                address.Text = text;
+                var refused = Ui.MessageBox("RenteVel");
+                Ui.Click(dialog, "Bu adresi kullan");
+                Assert.Equal("Geçerli bir e-posta adresi yazın.", await refused);
+            }
+            address.SelectedIndex = 0;
+            Ui.Click(dialog, "Bu adresi kullan");
+            await Ui.Until(() => !dialog.Visible);
+        });
+        Ui.Click(form, "E-posta adresini seç", gridName == "grid" ? null : "Kayıtlar");
+        await chosen;
+    }
 
     [Fact]
     public Task LanguageSwitchesToEnglishAndBackAtOnceAndAfterARestart() => Ui.Run(async () =>

@@ -2,9 +2,10 @@
  * STAND-IN servers for RenteVel on this machine: one ASP.NET Core program on https://127.0.0.1:443
  * that answers, by host name, for the company's server package (subscriptions.example, see
  * Company.cs), the maker's sign-in, update and packages servers (Vendor.cs), and the map sites and
- * WhatsApp Web for the browser stand-in (Sites.cs). stubs/start builds and starts it with the stubs folder, its TLS folder and the folder of its state
- * as arguments; the state stays outside the checkout, as a server's does, and the files it writes
- * for a reader (outbox, releases) lie in stubs/data.
+ * WhatsApp Web for the browser stand-in, and the businesses' own websites (Sites.cs). stubs/start
+ * builds and starts it with the stubs folder, its TLS folder, the folder of its state and the
+ * address of the business websites as arguments; the state stays outside the checkout, as a
+ * server's does, and the files it writes for a reader (outbox, releases) lie in stubs/data.
  */
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
@@ -41,7 +42,11 @@ public static class Program
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
         Settings = builder.Configuration;
         var certificate = X509Certificate2.CreateFromPemFile(Path.Combine(args[1], "server.crt"), Path.Combine(args[1], "server.key"));
-        builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, 443, listen => listen.UseHttps(certificate)));
+        builder.WebHost.ConfigureKestrel(kestrel =>
+        {
+            kestrel.Listen(IPAddress.Loopback, 443, listen => listen.UseHttps(certificate));
+            kestrel.Listen(IPAddress.Parse(args[3]), 443, listen => listen.UseHttps(certificate));
+        });
         var app = builder.Build();
         app.Run(async context =>
         {
@@ -57,7 +62,7 @@ public static class Program
                     case "www.google.com" or "maps.google.com": await Sites.Google(context); break;
                     case "yandex.com.tr": await Sites.Yandex(context); break;
                     case "web.whatsapp.com": await Sites.WhatsApp(context); break;
-                    default: context.Response.StatusCode = 404; break;
+                    default: await Sites.Website(context); break;
                 }
             }
             catch (Refusal refusal) { await Json(context, new { error = refusal.Message, message = refusal.Message, code = refusal.Code }, refusal.Status); }

@@ -5,6 +5,7 @@
  * that match a search, in the page shapes the program reads, and load more as the list scrolls.
  * WhatsApp Web is signed in, opens the chat of a number that the data file knows (or shows the
  * invalid-number dialog), and keeps the messages sent to each number in the stand-in's state.
+ * Each business's own website has a home page that links to a contact page with its address.
  */
 using System.Globalization;
 using System.Net;
@@ -25,6 +26,7 @@ public sealed class BusinessData
     public string Address { get; set; } = "";
     public string Phone { get; set; } = "";
     public string Website { get; set; } = "";
+    public string Email { get; set; } = "";
     public List<string> Chat { get; set; } = [];
 }
 
@@ -113,6 +115,24 @@ public static class Sites
             + $"<div class=\"orgpage-header-view__address\" itemprop=\"address\">{E(business.Address)}, {E(business.District)}</div>"
             + (business.Phone.Length > 0 ? $"<span itemprop=\"telephone\">{E(business.Phone)}</span>" : "")
             + (business.Website.Length > 0 ? $"<a class=\"business-urls-view__link\" itemprop=\"url\" href=\"{E(business.Website)}\">Site</a>" : ""));
+    }
+
+    /// <summary>
+    /// The website of a business of the data file, by host name: its home page links to the contact
+    /// page, which shows the business's address and e-mail address.
+    /// </summary>
+    public static Task Website(HttpContext context)
+    {
+        var business = Businesses.FirstOrDefault(b => b.Website.Length > 0 && new Uri(b.Website).Host == context.Request.Host.Host);
+        if (business == null) { context.Response.StatusCode = 404; return Task.CompletedTask; }
+        return context.Request.Path.Value switch
+        {
+            "/" => Program.Html(context, business.Name, $"<h1>{E(business.Name)}</h1><p>{E(business.Category)}</p><nav><a href=\"/\">Ana sayfa</a> <a href=\"/iletisim\">İletişim</a></nav>"),
+            "/iletisim" => Program.Html(context, business.Name + " • İletişim", $"<h1>İletişim</h1><p>{E(business.Address)}, {E(business.District)}/{E(business.Province)}</p>"
+                + (business.Phone.Length > 0 ? $"<p>Telefon: {E(business.Phone)}</p>" : "")
+                + (business.Email.Length > 0 ? $"<p>E-posta: <a href=\"mailto:{E(business.Email)}\">{E(business.Email)}</a></p>" : "")),
+            _ => Program.Html(context, "Sayfa bulunamadı", "<h1>Sayfa bulunamadı</h1>", 404)
+        };
     }
 
     static string Number(string phone)
