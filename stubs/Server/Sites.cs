@@ -208,7 +208,8 @@ public static class Sites
 
     /// <summary>
     /// The chat page's behaviour: WhatsApp's own rewrite of the address, the attach menu with its
-    /// file fields, the media preview with its send control, and sending with a delivery tick.
+    /// file fields, the media preview with its send control, and sending (also with Enter in the
+    /// message box) with a delivery tick.
     /// </summary>
     const string Script = """
         history.replaceState({}, '', '/');
@@ -236,6 +237,7 @@ public static class Sites
           box.innerHTML = '';
           deliver(div, { text });
         }
+        main.querySelector('footer [role=textbox]').addEventListener('keydown', e => { if (e.key === 'Enter' && !e.shiftKey) { e.preventDefault(); sendText(); } });
         function menu() {
           if (document.querySelector('[role=menu]')) return;
           const list = document.createElement('div'); list.setAttribute('role', 'menu');

@@ -1,8 +1,8 @@
 /*
  * STAND-IN for Microsoft's WebView2 WinForms control (namespace Microsoft.Web.WebView2.WinForms).
  * It starts its own headless Chromium (see DevTools.cs), shows the page as a screenshot taken after
- * each load and every second while the control is visible, and passes mouse clicks and the wheel
- * on to the page.
+ * each load and every second while the control is visible, and passes mouse clicks, the wheel,
+ * typed text and the Enter and Backspace keys on to the page.
  */
 using System.Drawing;
 using System.Text.Json;
@@ -77,7 +77,9 @@ public class WebView2 : Control
         capturing = true;
         try
         {
-            var shot = await CoreWebView2.Send("Page.captureScreenshot", "{\"format\":\"png\"}");
+            // A capture asked for while the page changes to another process may never be answered;
+            // it is given up, so that the next one is taken.
+            var shot = await CoreWebView2.Send("Page.captureScreenshot", "{\"format\":\"png\"}").WaitAsync(TimeSpan.FromSeconds(5));
             using var stream = new MemoryStream(Convert.FromBase64String(shot.GetProperty("data").GetString()!));
             using var image = Image.FromStream(stream);
             var previous = frame;
@@ -89,12 +91,18 @@ public class WebView2 : Control
         finally { capturing = false; }
     }
 
-    async Task Mouse(string type, MouseEventArgs e, int wheel = 0)
+    Task Mouse(string type, MouseEventArgs e, int wheel = 0) =>
+        Input(("Input.dispatchMouseEvent", new { type, x = e.X, y = e.Y, button = type == "mouseWheel" ? "none" : "left", clickCount = 1, deltaX = 0, deltaY = -wheel }));
+
+    /// <summary>
+    /// Sends input commands to the page in order, then shows what they changed.
+    /// </summary>
+    async Task Input(params (string Method, object Parameters)[] commands)
     {
         if (CoreWebView2 == null) return;
         try
         {
-            await CoreWebView2.Send("Input.dispatchMouseEvent", JsonSerializer.Serialize(new { type, x = e.X, y = e.Y, button = type == "mouseWheel" ? "none" : "left", clickCount = 1, deltaX = 0, deltaY = -wheel }));
+            foreach (var (method, parameters) in commands) await CoreWebView2.Send(method, JsonSerializer.Serialize(parameters));
             await Task.Delay(300);
             await Screenshot();
         }
@@ -116,6 +124,22 @@ public class WebView2 : Control
     protected override void OnMouseDown(MouseEventArgs e) { base.OnMouseDown(e); Focus(); _ = Mouse("mousePressed", e); }
     protected override void OnMouseUp(MouseEventArgs e) { base.OnMouseUp(e); _ = Mouse("mouseReleased", e); }
     protected override void OnMouseWheel(MouseEventArgs e) { base.OnMouseWheel(e); _ = Mouse("mouseWheel", e, e.Delta); }
+
+    protected override void OnKeyPress(KeyPressEventArgs e)
+    {
+        base.OnKeyPress(e);
+        if (!char.IsControl(e.KeyChar)) _ = Input(("Input.insertText", new { text = e.KeyChar.ToString() }));
+    }
+
+    protected override void OnKeyDown(KeyEventArgs e)
+    {
+        base.OnKeyDown(e);
+        if (e.KeyCode is not (Keys.Enter or Keys.Back)) return;
+        var (key, text) = e.KeyCode == Keys.Enter ? ("Enter", "\r") : ("Backspace", "");
+        var code = (int)e.KeyCode;
+        _ = Input(("Input.dispatchKeyEvent", new { type = text.Length > 0 ? "keyDown" : "rawKeyDown", key, code = key, windowsVirtualKeyCode = code, text }),
+            ("Input.dispatchKeyEvent", new { type = "keyUp", key, code = key, windowsVirtualKeyCode = code }));
+    }
 
     protected override void Dispose(bool disposing)
     {
