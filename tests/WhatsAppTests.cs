@@ -30,7 +30,9 @@ public class WhatsAppTests
     static async Task Decide(MainForm form, string name, string button)
     {
         await Ui.Until(() => Ui.All(form).OfType<Label>().Any(l => l.Text.StartsWith(name + " • Önceki sohbet bulundu")), 120);
-        Ui.Find<Button>(Ui.All(form).OfType<Label>().First(l => l.Text.StartsWith(name + " • Önceki sohbet bulundu")).Parent, button).PerformClick();
+        var banner = Ui.All(form).OfType<Label>().First(l => l.Text.StartsWith(name + " • Önceki sohbet bulundu")).Parent;
+        Assert.Equal(Color.FromArgb(255, 242, 204).ToArgb(), banner.BackColor.ToArgb());
+        Ui.Find<Button>(banner, button).PerformClick();
     }
 
     [Fact]

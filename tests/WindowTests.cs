@@ -115,6 +115,29 @@ public class WindowTests
     }
 
     [Fact]
+    public Task UnreadableSettingsAreKeptAndTheWindowOpensWithDefaults() => Ui.Run(async () =>
+    {
+        var root = Path.Combine(Path.GetTempPath(), "RenteVelTest-" + Guid.NewGuid().ToString("N"));
+        SettingsStore.UseIsolatedTestRoot(root);
+        File.WriteAllText(Path.Combine(root, "active-company.txt"), "bozuk");
+        var file = Path.Combine(Directory.CreateDirectory(Path.Combine(root, "Companies", "bozuk")).FullName, "settings.json");
+        File.WriteAllText(file, "{ \"Language\": ");
+        // The program starts as a user starts it, on a UI thread of its own.
+        var main = typeof(MainForm).Assembly.GetType("RenteVel.Program").GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        var program = new Thread(() => main.Invoke(null, [Array.Empty<string>()]));
+        program.SetApartmentState(ApartmentState.STA);
+        var message = Ui.MessageBox("Ayarlar");
+        program.Start();
+        Assert.Equal("Kayıtlı ayarlar okunamadı. Dosya değiştirilmedi; ayarlarınızı yeniden girebilirsiniz.", await message);
+        await Ui.Until(() => Application.OpenForms.OfType<MainForm>().Any(f => f.Visible));
+        var form = Application.OpenForms.OfType<MainForm>().Single();
+        await Ui.Until(() => Stand.Idle(form));
+        form.Invoke((Action)form.Close);
+        await Ui.Until(() => !program.IsAlive);
+        Assert.Equal("{ \"Language\": ", File.ReadAllText(file));
+    });
+
+    [Fact]
     public Task LanguageSwitchesToEnglishAndBackAtOnceAndAfterARestart() => Ui.Run(async () =>
     {
         await Stand.Company();
