@@ -84,6 +84,7 @@ public static class Company
                     // An account without a workspace takes over the one this device brings along.
                     tenant = State.Tenants.Values.FirstOrDefault(t => t.Account == user)
                         ?? (State.Tenants.TryGetValue(Text(body["tenant"]), out var brought) && brought.Account.Length == 0 && Same(brought.Key, Text(body["key"])) ? brought : NewTenant("SOLNEBEX hesabı"));
+                    tenant.LinkedInTest |= tenant.Account.Length == 0 && State.TestBackups.ContainsKey(device);
                     tenant.Account = user;
                     break;
                 default: throw new Refusal(400, "Bilinmeyen işlem.");
@@ -386,8 +387,8 @@ public static class Company
                 }
                 var blocked = preference?.Blocked == true;
                 var kind = channel == "wa" ? "WhatsApp" : "e-posta";
-                title = WebUtility.HtmlEncode(tenant.Name) + " • Tanıtım tercihi";
-                text = $"<h1>{title}</h1><p id=\"state\">{(blocked ? $"Bu firmadan {kind} ile tanıtım almıyorsunuz." : $"Bu firmadan {kind} ile tanıtım alıyorsunuz.")}</p>"
+                title = tenant.Name + " • Tanıtım tercihi";
+                text = $"<h1>{WebUtility.HtmlEncode(title)}</h1><p id=\"state\">{(blocked ? $"Bu firmadan {kind} ile tanıtım almıyorsunuz." : $"Bu firmadan {kind} ile tanıtım alıyorsunuz.")}</p>"
                     + $"<form method=\"post\"><button name=\"choice\" value=\"{(blocked ? "subscribe" : "unsubscribe")}\">{(blocked ? "Yeniden abone ol" : "Aboneliği iptal et")}</button></form>";
             }
         }
@@ -396,8 +397,7 @@ public static class Company
 
     /// <summary>
     /// A test's own call: sets its device's plan (absent fields give the demo) and may clear what
-    /// the device has used and its pause between sends; restore gives the device back the plan and
-    /// usage it had before its tests.
+    /// the device has used and its pause between sends; restore ends the tests (State.EndTests).
     /// </summary>
     static object TestDevice(JsonObject body)
     {
@@ -407,7 +407,7 @@ public static class Company
             if (!Regex.IsMatch(device, "^[a-f0-9]{32}$")) throw new Refusal(400, "device");
             if (body["restore"]?.GetValue<bool>() == true)
             {
-                if (State.TestBackups.Remove(device, out var own)) State.Plans[device] = own;
+                State.EndTests(device);
                 State.Save();
                 return State.Entitlement(State.Plan(device), "");
             }

@@ -4,8 +4,9 @@
  * Company.cs), the maker's sign-in, update and packages servers (Vendor.cs), and the map sites and
  * WhatsApp Web for the browser stand-in, and the businesses' own websites (Sites.cs). stubs/start
  * builds and starts it with the stubs folder, its TLS folder, the folder of its state and the
- * address of the business websites as arguments; the state stays outside the checkout, as a
- * server's does, and the files it writes for a reader (outbox, releases) lie in stubs/data.
+ * address of the business websites as arguments; the state (with server.pid, which stubs/start
+ * stops) stays outside the checkout, as a server's does, and the files it writes for a reader
+ * (outbox, releases) lie in stubs/data.
  */
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
@@ -38,7 +39,11 @@ public static class Program
         Stubs = Path.GetFullPath(args[0]);
         Kept = Path.GetFullPath(args[2]);
         Directory.CreateDirectory(Data);
+        File.WriteAllText(Path.Combine(Kept, "server.pid"), Environment.ProcessId.ToString());
         State = State.Load();
+        // A test run that was stopped before its end leaves its marks: they are undone now.
+        foreach (var device in State.TestBackups.Keys.ToList()) State.EndTests(device);
+        State.Save();
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
         Settings = builder.Configuration;
         var certificate = X509Certificate2.CreateFromPemFile(Path.Combine(args[1], "server.crt"), Path.Combine(args[1], "server.key"));

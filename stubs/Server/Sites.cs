@@ -37,6 +37,8 @@ public sealed class WaMessage
     public string Text { get; set; } = "";
     public string File { get; set; } = "";
     public DateTimeOffset Time { get; set; }
+    /// <summary>Sent while tests ran, so the end of the tests removes it.</summary>
+    public bool InTest { get; set; }
 }
 
 public static class Sites
@@ -161,7 +163,7 @@ public static class Sites
             lock (Program.State)
             {
                 var business = Businesses.First(b => b.Phone.Length > 0 && Number(b.Phone) == body["phone"]?.GetValue<string>());
-                Chat(business).Add(new WaMessage { Id = body["id"]!.GetValue<string>(), Out = true, Text = body["text"]?.GetValue<string>() ?? "", File = body["file"]?.GetValue<string>() ?? "", Time = DateTimeOffset.UtcNow });
+                Chat(business).Add(new WaMessage { Id = body["id"]!.GetValue<string>(), Out = true, Text = body["text"]?.GetValue<string>() ?? "", File = body["file"]?.GetValue<string>() ?? "", Time = DateTimeOffset.UtcNow, InTest = Program.State.TestBackups.Count > 0 });
                 Program.State.Save();
             }
             await Program.Json(context, new { status = "delivered" });

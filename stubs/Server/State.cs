@@ -21,6 +21,8 @@ public sealed class Tenant
     public string PrivateDevice { get; set; } = "";
     public string Account { get; set; } = "";
     public string Owner { get; set; } = "";
+    /// <summary>Whether a test linked the account to this company, which the end of the tests undoes.</summary>
+    public bool LinkedInTest { get; set; }
     public bool FixedSender { get; set; }
     public string SmtpHost { get; set; } = "";
     public string SmtpUser { get; set; } = "";
@@ -148,6 +150,18 @@ public sealed class State
         whatsappUsed = plan.WhatsappUsed, team = plan.Team, isOwner = plan.IsOwner,
         discoveryRemaining = plan.Tier == "free" ? Math.Max(0, 5 - plan.Discovered.Count) : 0, userId, quotaDay = plan.Tier == "free" ? "" : plan.QuotaDay
     };
+
+    /// <summary>
+    /// Undoes what tests did to the stand-in that a user would meet: the device gets its own plan
+    /// and usage back, the account its link to a test's company, and WhatsApp chats the messages
+    /// that tests sent.
+    /// </summary>
+    public void EndTests(string device)
+    {
+        if (TestBackups.Remove(device, out var own)) Plans[device] = own;
+        foreach (var tenant in Tenants.Values.Where(t => t.LinkedInTest)) { tenant.Account = ""; tenant.LinkedInTest = false; }
+        foreach (var chat in WhatsApp.Values) chat.RemoveAll(m => m.InTest);
+    }
 
     /// <summary>
     /// The account of a sign-in session token, whose session is seen now; an unknown or revoked
