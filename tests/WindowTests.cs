@@ -77,24 +77,24 @@ public class WindowTests
             "Web sitesi okunamadı", "Web sitesi okunamadı"], Stand.Rows(form).Select(x => x.Status));
         Assert.Equal("info@konyaaltiteknik.example.com", Stand.Rows(form)[1].FoundEmails);
         Assert.Equal("5 işletme tarandı; 2 işletmede e-posta bulundu. 2 web sitesi olmayan işletme atlandı. Adresler yalnızca bellekte.", Stand.Status(form));
-        await Choose(form, "grid", 0, "info@akdenizteknik.example.com", wrong: true);
+        await Choose(form, "grid", "info@akdenizteknik.example.com", wrong: true);
         Assert.Equal("info@akdenizteknik.example.com", Stand.Rows(form)[0].Email);
 
         await Stand.Job(form, "Toplu seç", "Kayıtlar");
         await Stand.Job(form, "E-postaları bul", "Kayıtlar");
         Assert.Equal("1 işletme tarandı; 1 işletmede e-posta bulundu. 0 web sitesi olmayan işletme atlandı. Adresler yalnızca bellekte.", Stand.Status(form));
-        await Choose(form, "recordsGrid", 0, "info@akdenizteknik.example.com");
+        await Choose(form, "recordsGrid", "info@akdenizteknik.example.com");
         Assert.Equal("info@akdenizteknik.example.com", Stand.Saved(form).Single().Email);
     });
 
     /// <summary>
-    /// Chooses the only found address of a row in the dialog; wrong first types what is not a bare
-    /// address, which the dialog refuses.
+    /// Chooses the only found address of a grid's first row in the dialog; wrong first types what
+    /// is not a bare address, which the dialog refuses.
     /// </summary>
-    static async Task Choose(MainForm form, string gridName, int row, string found, bool wrong = false)
+    static async Task Choose(MainForm form, string gridName, string found, bool wrong = false)
     {
         var grid = Ui.Private<DataGridView>(form, gridName);
-        grid.CurrentCell = grid.Rows[row].Cells[3];
+        grid.CurrentCell = grid.Rows[0].Cells[3];
         var chosen = Ui.WhenOpen(f => f.Text == "E-posta adresini seç", async dialog =>
         {
             var address = Ui.All(dialog).OfType<ComboBox>().Single();
