@@ -2,16 +2,20 @@
 namespace RenteVel.Tests;
 
 /// <summary>
-/// The update check against the stand-in update server, whose releases folder the test fills.
+/// The update check against the stand-in update server, which ships release 1.0.0 and whose
+/// data/releases folder the tests fill.
 /// </summary>
 [Collection("stand-in")]
 public class UpdateTests
 {
     static string Installer(string version) => Path.Combine(Stand.Releases, "RenteVel-Setup-" + version + ".exe");
 
+    static readonly List<string> published = [];
+
     static byte[] Publish(string version, int size = 4096)
     {
         Directory.CreateDirectory(Stand.Releases);
+        published.Add(Installer(version));
         var bytes = new byte[size];
         new Random().NextBytes(bytes);
         File.WriteAllBytes(Installer(version), bytes);
@@ -21,19 +25,18 @@ public class UpdateTests
     static async Task Published(Func<Task> body)
     {
         try { await body(); }
-        finally { foreach (var file in Directory.GetFiles(Stand.Releases)) File.Delete(file); }
+        finally { foreach (var file in published) File.Delete(file); published.Clear(); }
     }
 
     [Fact]
-    public Task CheckReportsTheCurrentVersion() => Ui.Run(() => Published(async () =>
+    public Task CheckReportsTheCurrentVersion() => Ui.Run(async () =>
     {
         await Stand.Company();
         var form = await Stand.Open();
-        Publish("1.0.0");
         var message = Ui.MessageBox("RenteVel");
         Ui.Click(form, "Güncellemeyi kontrol et");
         Assert.Equal("Uygulamanız güncel: 1.0.0", await message);
-    }));
+    });
 
     [Fact]
     public Task NewerReleaseIsDownloadedVerifiedAndStarted() => Ui.Run(() => Published(async () =>

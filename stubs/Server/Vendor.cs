@@ -2,8 +2,8 @@
  * STAND-IN for the maker's servers: the sign-in service at
  * https://api.vendor.example/solvevanservice/api/ (device pairing, whose approval page approves the
  * pairing on a visit as the user's click would, and the account's sessions), the update server at
- * https://downloads.example/tanitim/abone/ (latest.json for the newest installer in data/releases,
- * signed with stubs/update-signing.key) and the packages page at https://www.products.example/.
+ * https://downloads.example/tanitim/abone/ (latest.json for the newest installer in releases, which
+ * ships the current one, or in data/releases, signed with stubs/update-signing.key) and the packages page at https://www.products.example/.
  * A signed-in account keeps the device's plan: the unpaid demo.
  */
 using System.Net;
@@ -90,15 +90,15 @@ public static class Vendor
         }
     }
 
-    static string Releases => Path.Combine(Program.Data, "releases");
+    static string[] Releases => [Path.Combine(Program.Stubs, "releases"), Path.Combine(Program.Data, "releases")];
 
     /// <summary>
-    /// latest.json for the newest RenteVel-Setup-&lt;version&gt;.exe in data/releases, and the file.
+    /// latest.json for the newest RenteVel-Setup-&lt;version&gt;.exe in releases or data/releases, and the file.
     /// </summary>
     public static async Task Downloads(HttpContext context)
     {
         var path = context.Request.Path.Value ?? "";
-        var files = Directory.Exists(Releases) ? Directory.GetFiles(Releases, "RenteVel-Setup-*.exe") : [];
+        var files = Releases.Where(Directory.Exists).SelectMany(folder => Directory.GetFiles(folder, "RenteVel-Setup-*.exe")).ToArray();
         var newest = files.Select(f => (File: f, Version: Version.TryParse(Path.GetFileNameWithoutExtension(f)["RenteVel-Setup-".Length..], out var v) ? v : null))
             .Where(x => x.Version != null).OrderByDescending(x => x.Version).FirstOrDefault();
         if (path == "/tanitim/abone/latest.json" && newest.File != null)
