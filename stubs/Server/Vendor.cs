@@ -3,7 +3,8 @@
  * https://api.vendor.example/solvevanservice/api/ (device pairing, whose approval page approves the
  * pairing on a visit as the user's click would, and the account's sessions), the update server at
  * https://downloads.example/tanitim/abone/ (latest.json for the newest installer in releases, which
- * ships the current one, or in data/releases, signed with stubs/update-signing.key) and the packages page at https://www.products.example/.
+ * ships the current one, or in data/releases, signed with stubs/update-signing.key) and the packages
+ * page at https://www.products.example/.
  * A signed-in account keeps the device's plan: the unpaid demo.
  */
 using System.Net;
