@@ -47,12 +47,12 @@ public static class CompanyClient
             if (deviceId != null) return deviceId;
             // Takes the first 32 characters of the account fingerprint, which LicenseTests expects
             // to be 64 long; the range throws if the fingerprint is shorter than 32.
-            deviceId = MiningAccount.Fingerprint[..32];
+            var id = MiningAccount.Fingerprint[..32];
             // Accepts only exactly 32 lowercase hex characters, so uppercase hex digits are
-            // rejected too.
-            if (!Regex.IsMatch(deviceId, "^[a-f0-9]{32}$"))
+            // rejected too; only an accepted value is cached.
+            if (!Regex.IsMatch(id, "^[a-f0-9]{32}$"))
                 throw new InvalidDataException("Cihaz kimliği okunamadı.");
-            return deviceId;
+            return deviceId = id;
         }
     }
 

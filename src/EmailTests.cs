@@ -91,6 +91,7 @@ internal static class EmailTests
             var result = await WebsiteEmail.Scan(http, "https://firma.test/", CancellationToken.None);
             Assert(result.PagesRead == 3 && result.Emails.Count == 2,
                 "Email discovered on contact page when homepage has none", ref report);
+            var contactScan = result;
 
             // /about now returns 404; the scan should still keep the contact page's address and
             // count one failed page.
@@ -134,8 +135,9 @@ internal static class EmailTests
                     .SequenceEqual(["info@ornekholding.example", "personal@gmail.com"]),
                 "Company names never generate addresses; published personal emails are retained",
                 ref report);
-            // Checks Sources from the most recent scan, the redirect case.
-            Assert(result.Sources.Values.All(x => x.StartsWith("https://firma.test/")),
+            // Checks Sources from the scan whose addresses came from the contact and about pages.
+            Assert(contactScan.Sources["iletisim@firma.test"] == "https://firma.test/iletisim" &&
+                contactScan.Sources["satis@firma.test"] == "https://firma.test/about",
                 "Every extracted address has its actual source page", ref report);
         }
         catch (Exception ex) { report.Add("FAIL " + ex); Environment.ExitCode = 1; }

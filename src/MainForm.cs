@@ -1746,14 +1746,17 @@ public sealed class MainForm : Form
 
     /// <summary>
     /// Builds the new settings on a JSON copy and applies every field box by reflection, trimming
-    /// all but Description so its spacing and line breaks stay. Validation and the mail-account
-    /// save run before anything is written locally, so a failure leaves the old settings in force.
+    /// all but Description so its spacing and line breaks stay. The company code stays as stored,
+    /// since its read-only box is emptied while the plan shows no team. Validation and the
+    /// mail-account save run before anything is written locally, so a failure leaves the old
+    /// settings in force.
     /// </summary>
     private Task SaveAllSettings() => Run(async ct =>
     {
         var updated = JsonSerializer.Deserialize<Settings>(JsonSerializer.Serialize(settings))!;
         foreach (var (id, box) in fields)
             typeof(Settings).GetProperty(id)!.SetValue(updated, id == "Description" ? box.Text : box.Text.Trim());
+        updated.CompanyCode = settings.CompanyCode;
         updated.AllowRepeat = repeatSetting.Checked;
         updated.Language = language.SelectedIndex == 1 ? "en" : "tr";
         updated.Theme = theme.SelectedIndex switch { 1 => "light", 2 => "dark", _ => "system" };

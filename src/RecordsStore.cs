@@ -117,12 +117,12 @@ public sealed class RecordsStore : IDisposable
     /// <summary>
     /// Matching runs in order: the same non-empty RecordId; then the same MapUrl with the query
     /// string cut at '?'; then a case-insensitive name match together with either an equal
-    /// normalizable phone or a case-insensitive email. The first stored row that matches wins.
+    /// normalizable phone or a case-insensitive email. Within a step the first stored row wins.
     /// </summary>
-    private Business? Find(Business row) => data.Businesses.FirstOrDefault(x =>
-        row.RecordId.Length > 0 && x.RecordId == row.RecordId ||
-        row.MapUrl.Length > 0 && x.MapUrl.Split('?')[0] == row.MapUrl.Split('?')[0] ||
-        x.Name.Equals(row.Name, StringComparison.OrdinalIgnoreCase) &&
+    private Business? Find(Business row) =>
+        data.Businesses.FirstOrDefault(x => row.RecordId.Length > 0 && x.RecordId == row.RecordId) ??
+        data.Businesses.FirstOrDefault(x => row.MapUrl.Length > 0 && x.MapUrl.Split('?')[0] == row.MapUrl.Split('?')[0]) ??
+        data.Businesses.FirstOrDefault(x => x.Name.Equals(row.Name, StringComparison.OrdinalIgnoreCase) &&
         ((row.Phone.Length > 0 && TryPhone(x.Phone) == TryPhone(row.Phone) && TryPhone(row.Phone).Length > 0) ||
          (row.Email.Length > 0 && x.Email.Equals(row.Email, StringComparison.OrdinalIgnoreCase))));
 

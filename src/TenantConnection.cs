@@ -29,7 +29,7 @@ public static class TenantConnection {
         if (!response.IsSuccessStatusCode) {
             string reason = "Firma bağlantısı kurulamadı.";
             // A non-JSON error body keeps the default message.
-            try { using var errorDocument = JsonDocument.Parse(content); MiningAccount.CheckSessionResponse(errorDocument.RootElement); reason = errorDocument.RootElement.GetProperty("error").GetString() ?? reason; } catch (JsonException) { }
+            try { using var errorDocument = JsonDocument.Parse(content); MiningAccount.CheckSessionResponse(errorDocument.RootElement); if (errorDocument.RootElement.TryGetProperty("error", out var error)) reason = error.GetString() ?? reason; } catch (JsonException) { }
             throw new InvalidOperationException(reason);
         }
         var connection = JsonSerializer.Deserialize<Settings>(content)!;

@@ -42,5 +42,9 @@ public class PublicCallsTests
         Assert.False(store.HasUncertain("email", row.Email));
         Assert.Equal(1, store.List().Single().EmailCount);
         Assert.NotNull(store.LastAttempt("email"));
+        // Two stored businesses with one name and e-mail: the later one is saved by its own id.
+        store.ApplySnapshot("", 0, 0, [new() { RecordId = "a", Name = row.Name, Email = row.Email }, new() { RecordId = "b", Name = row.Name, Email = row.Email }], [], [], []);
+        store.SaveBusiness(new Business { RecordId = "b", Name = row.Name, Email = row.Email, Phone = "05321234567" });
+        Assert.Equal(new[] { "a:", "b:05321234567" }, store.List().Select(x => x.RecordId + ":" + x.Phone));
     }
 }
