@@ -15,10 +15,11 @@ public class UpdateTests
     static byte[] Publish(string version, int size = 4096)
     {
         Directory.CreateDirectory(Stand.Releases);
-        published.Add(Installer(version));
+        var installer = Installer(version);
+        published.Add(installer);
         var bytes = new byte[size];
         new Random().NextBytes(bytes);
-        File.WriteAllBytes(Installer(version), bytes);
+        File.WriteAllBytes(installer, bytes);
         return bytes;
     }
 
