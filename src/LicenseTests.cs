@@ -12,7 +12,7 @@ namespace RenteVel;
 
 internal static class LicenseTests
 {
-    static void Assert(bool value, string name, ref List<string> log)
+    static void Assert(bool value, string name, List<string> log)
     {
         if (!value) throw new InvalidDataException(name);
         log.Add("PASS " + name);
@@ -23,39 +23,39 @@ internal static class LicenseTests
         var log = new List<string>();
         Assert(MiningAccount.Fingerprint.Length == 64 &&
                CompanyClient.DeviceId == MiningAccount.Fingerprint[..32],
-            "Stable Windows device digest identifies every workspace", ref log);
+            "Stable Windows device digest identifies every workspace", log);
         var before = CompanyClient.DeviceId;
         // A WhatsApp limit of 0: email (false) is allowed and WhatsApp (true) is refused.
         SetEntitlement("premium", 10, 0);
         MiningAccount.RequireChannel(false);
-        Expect(true, "Premium cannot open or send WhatsApp", ref log);
+        Expect(true, "Premium cannot open or send WhatsApp", log);
 
         // 10 used out of a limit of 10, so email is refused.
         SetEntitlement("premium", 10, 0, 10, 0);
-        Expect(false, "Premium email quota is enforced before sending", ref log);
+        Expect(false, "Premium email quota is enforced before sending", log);
         SetEntitlement("premium_plus", 100, 10);
         MiningAccount.RequireChannel(true);
         MiningAccount.RequireChannel(false);
         SetEntitlement("premium_plus", 100, 10, 100, 10);
-        Expect(true, "Premium+ WhatsApp quota exhausted", ref log);
-        Expect(false, "Premium+ email quota exhausted", ref log);
+        Expect(true, "Premium+ WhatsApp quota exhausted", log);
+        Expect(false, "Premium+ email quota exhausted", log);
         // One below each limit (999/1000, 99/100) allows both channels; reaching both limits at
         // the next call refuses both.
         SetEntitlement("enterprise", 1000, 100, 999, 99);
         MiningAccount.RequireChannel(true);
         MiningAccount.RequireChannel(false);
         SetEntitlement("enterprise", 1000, 100, 1000, 100);
-        Expect(true, "Enterprise WhatsApp quota exhausted", ref log);
-        Expect(false, "Enterprise email quota exhausted", ref log);
+        Expect(true, "Enterprise WhatsApp quota exhausted", log);
+        Expect(false, "Enterprise email quota exhausted", log);
         // An email limit of 0 with one WhatsApp allowance: WhatsApp works while unused, and once
         // one is used it is refused too.
         SetEntitlement("free", 0, 1, 0, 0);
         MiningAccount.RequireChannel(true);
-        Expect(false, "Demo has no email sending", ref log);
+        Expect(false, "Demo has no email sending", log);
         SetEntitlement("free", 0, 1, 0, 1);
-        Expect(true, "Demo total WhatsApp allowance exhausted", ref log);
+        Expect(true, "Demo total WhatsApp allowance exhausted", log);
         Assert(CompanyClient.DeviceId == before,
-            "Changing account entitlement cannot reset device identity", ref log);
+            "Changing account entitlement cannot reset device identity", log);
 
         File.WriteAllLines(Path.Combine(AppContext.BaseDirectory, "license-tests.txt"), log);
     }
@@ -81,7 +81,7 @@ internal static class LicenseTests
         MiningAccount.ReadEntitlement(root.RootElement);
     }
 
-    static void Expect(bool whatsapp, string name, ref List<string> log)
+    static void Expect(bool whatsapp, string name, List<string> log)
     {
         // InvalidDataException does not derive from InvalidOperationException, so an allowed call
         // escapes this catch and fails the run.

@@ -263,24 +263,24 @@ internal static class RecordsTests
                 [business], [attempt], [new() { Token = token, Channel = "email", Blocked = true, Revision = 1 }],
                 [new() { Id = "device-2", Name = "Second device" }]);
             Require(store.List().Single().EmailCount == 1 && store.List().Single().WhatsAppCount == 0,
-                "Channel counters derive from server confirmed outcomes", ref log);
-            Require(store.History(business.RecordId).Single().DeviceName == "Second device", "Originating device retained", ref log);
+                "Channel counters derive from server confirmed outcomes", log);
+            Require(store.History(business.RecordId).Single().DeviceName == "Second device", "Originating device retained", log);
             Require(store.List().Single().SentEmailAddresses == business.Email && store.List().Single().SentWhatsAppNumbers == "",
-                "Actual delivery destination appears in records", ref log);
+                "Actual delivery destination appears in records", log);
             var missingPhone = new Business { Email = business.Email };
             Require(Services.WhatsAppUnavailable(missingPhone).Length > 0 && Services.HasEmail(business),
-                "Missing WhatsApp contact remains eligible for email fallback", ref log);
+                "Missing WhatsApp contact remains eligible for email fallback", log);
             Require(Services.WhatsAppUnavailable(new Business { Phone = "02421234567" }).Contains("Sabit hat"),
-                "Landline excluded from WhatsApp", ref log);
-            Require(Services.WhatsAppUnavailable(business) == "", "Mobile eligible for WhatsApp", ref log);
-            Require(store.PreferenceRevision(token) == 1, "Override binds to observed recipient preference revision", ref log);
-            Require(Subscriptions.Blocked(settings, store, business, "email"), "Synced recipient opt-out enforced", ref log);
-            Require(store.Devices().Single().Id == "device-2", "Device registry cached", ref log);
+                "Landline excluded from WhatsApp", log);
+            Require(Services.WhatsAppUnavailable(business) == "", "Mobile eligible for WhatsApp", log);
+            Require(store.PreferenceRevision(token) == 1, "Override binds to observed recipient preference revision", log);
+            Require(Subscriptions.Blocked(settings, store, business, "email"), "Synced recipient opt-out enforced", log);
+            Require(store.Devices().Single().Id == "device-2", "Device registry cached", log);
             store.ApplySnapshot(Subscriptions.Fingerprint(settings), 2, 1, [business], [attempt],
                 [new() { Token = token, Channel = "email", Blocked = true, Revision = 1 }], []);
             // Applying the same 2/1 snapshot again leaves exactly one confirmed attempt, so the
             // total stays at 1.
-            Require(store.List().Single().TotalSent == 1, "Repeated snapshot does not increase counter", ref log);
+            Require(store.List().Single().TotalSent == 1, "Repeated snapshot does not increase counter", log);
             try { store.ApplySnapshot(Subscriptions.Fingerprint(settings), 1, 1, [], [], [], []); throw new Exception("Rollback accepted"); }
             catch (InvalidDataException) { log.Add("PASS Server rollback refused"); }
             try { store.ApplySnapshot(Subscriptions.Fingerprint(settings), 3, 0, [], [], [], []); throw new Exception("Preferences rollback accepted"); }
@@ -293,20 +293,20 @@ internal static class RecordsTests
             using (var blocker = new FileStream(Path.Combine(dir, "records.bin.tmp"), FileMode.Create, FileAccess.Write, FileShare.None))
                 try { store.ApplySnapshot(Subscriptions.Fingerprint(settings), 3, 1, [], [], [], []); throw new Exception("Disk failure ignored"); }
                 catch (IOException) { }
-            Require(store.List().Count == 1 && store.List()[0].TotalSent == 1, "Failed disk commit leaves existing cache intact", ref log);
+            Require(store.List().Count == 1 && store.List()[0].TotalSent == 1, "Failed disk commit leaves existing cache intact", log);
         }
         using (var reopened = new RecordsStore(dir))
-            Require(reopened.List().Single().EmailCount == 1, "Encrypted cache survives restart", ref log);
+            Require(reopened.List().Single().EmailCount == 1, "Encrypted cache survives restart", log);
         // The raw file bytes, read as UTF-8, must not contain the email in plain text.
         Require(!System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(Path.Combine(dir, "records.bin"))).Contains(business.Email),
-            "Recipient details encrypted on disk", ref log);
-        Require(!System.Text.Json.JsonSerializer.Serialize(new Settings()).Contains("Password"), "Desktop settings contain no mail password", ref log);
+            "Recipient details encrypted on disk", log);
+        Require(!System.Text.Json.JsonSerializer.Serialize(new Settings()).Contains("Password"), "Desktop settings contain no mail password", log);
         string firstId = CompanyClient.Campaign(new Settings { Subject = "Fixture", Description = "Merhaba fixture" },
             "%PDF-1.4\nfixture"u8.ToArray());
         // Campaign must return the same 64-character id for equal settings and PDF bytes.
         Require(firstId.Length == 64 && firstId == CompanyClient.Campaign(
             new Settings { Subject = "Fixture", Description = "Merhaba fixture" },
-            "%PDF-1.4\nfixture"u8.ToArray()), "Campaign identity stable between devices", ref log);
+            "%PDF-1.4\nfixture"u8.ToArray()), "Campaign identity stable between devices", log);
 
         // Regression: company A and company B cannot see each other's cached
         // customer data, including after an app restart.
@@ -321,16 +321,16 @@ internal static class RecordsTests
             privateA.SaveBusiness(new Business { Name = "Private A", Email = "private-a@example.invalid" });
         SettingsStore.ApplyConnection(companyB);
         Require(SettingsStore.Folder != folderA && SettingsStore.Load().TenantName == "Company B",
-            "Switching company selects separate settings folder", ref log);
+            "Switching company selects separate settings folder", log);
         using (var freshB = new RecordsStore())
-            Require(freshB.List().Count == 0, "New company cannot see another company's cached records", ref log);
+            Require(freshB.List().Count == 0, "New company cannot see another company's cached records", log);
         SettingsStore.ApplyConnection(companyA);
         using (var restoredA = new RecordsStore())
-            Require(restoredA.List().Single().Name == "Private A", "Rejoining restores only that company's cache", ref log);
+            Require(restoredA.List().Single().Name == "Private A", "Rejoining restores only that company's cache", log);
         // Initialize must keep the last applied company, A, as the active one.
         SettingsStore.Initialize();
         Require(SettingsStore.Load().TenantId == companyA.TenantId,
-            "Active company selection survives initialization", ref log);
+            "Active company selection survives initialization", log);
 
         // Existing SOLNEBEX installation must become that org without losing the
         // office's campaign, saved settings or cached customers.
@@ -339,9 +339,9 @@ internal static class RecordsTests
         using (var legacy = new RecordsStore()) legacy.SaveBusiness(new Business { Name = "Legacy customer" });
         SettingsStore.Initialize();
         Require(SettingsStore.Load().TenantId == "solnebex" && SettingsStore.Load().FixedSender &&
-            SettingsStore.Load().Description == "Existing campaign", "Existing SOLNEBEX installation migrates with campaign intact", ref log);
+            SettingsStore.Load().Description == "Existing campaign", "Existing SOLNEBEX installation migrates with campaign intact", log);
         using (var migrated = new RecordsStore())
-            Require(migrated.List().Single().Name == "Legacy customer", "SOLNEBEX migration preserves legacy customer cache", ref log);
+            Require(migrated.List().Single().Name == "Legacy customer", "SOLNEBEX migration preserves legacy customer cache", log);
 
         // The results file is only written when every check has passed, because the first failing
         // Require throws before this line.
@@ -350,7 +350,7 @@ internal static class RecordsTests
     /// <summary>
     /// Throws with the check's name on failure, so Run stops at the first failing check.
     /// </summary>
-    private static void Require(bool condition, string name, ref List<string> log)
+    private static void Require(bool condition, string name, List<string> log)
     {
         if (!condition) throw new Exception(name);
         log.Add("PASS " + name);
