@@ -420,7 +420,7 @@ public sealed class BrowserAutomation(WebView2 view, Action<string>? report = nu
             {
                 // A file part counts as sent once the chat is ready and no attachment send target
                 // remains.
-                bool mediaReady = after.Ready; if (mediaReady) mediaReady = await Eval<bool>("(" + Script("wa-send-target") + ")(true)===null", ct);
+                bool mediaReady = after.Ready && await Eval<bool>("(" + Script("wa-send-target") + ")(true)===null", ct);
                 if (mediaReady) { observedOutgoing.UnionWith(after.OutgoingIds); return; }
             }
             else

@@ -362,7 +362,7 @@ public sealed class MainForm : Form
     /// </summary>
     public MainForm(bool loadSettings = true)
     {
-        Text = "RenteVel • " + settings.TenantName; Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath)!; Size = new Size(1420, 900);
+        Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath)!; Size = new Size(1420, 900);
         MinimumSize = new Size(1050, 720); StartPosition = FormStartPosition.CenterScreen; Font = new Font("Segoe UI", 10);
         BackColor = Color.FromArgb(245, 247, 251);
         // If loading fails, a message is shown and the default Settings object remains, so the
@@ -976,10 +976,9 @@ public sealed class MainForm : Form
             // consents and an e-mail address get the campaign by e-mail in the same batch, and
             // both summaries are joined.
             var fallback = targets.Where(x => Services.WhatsAppUnavailable(x).Length > 0 && x.WhatsAppConsent && x.EmailConsent && Services.HasEmail(x)).ToList();
-            string waSummary;
             if (fallback.Count > 0)
             {
-                waSummary = sendResult.Text;
+                var waSummary = sendResult.Text;
                 await SendBatch(false, fallback, campaign, ct, deferred, batch);
                 sendResult.Text = waSummary + "\nWhatsApp bilgisi olmayanlar için " + sendResult.Text;
             }
@@ -1344,7 +1343,7 @@ public sealed class MainForm : Form
         {
             // Messages sent by hand from this chat are not claimed or counted, as the status text
             // tells the user.
-            web.Source = new Uri("https://web.whatsapp.com/send?phone=" + number + "&text=" + Uri.EscapeDataString(""));
+            web.Source = new Uri("https://web.whatsapp.com/send?phone=" + number + "&text=");
             status.Text = "Sohbet açılıyor. Ortak kayıt ve sayaç için tanıtımları uygulamanın gönderim düğmelerinden başlatın; elle gönderim takip edilmez.";
         }
     }

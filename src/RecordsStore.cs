@@ -136,7 +136,7 @@ public sealed class RecordsStore : IDisposable
     {
         // Reuses the RecordId of a matching stored row, otherwise makes a new 32-character hex id.
         // This also replaces a caller-supplied id that matches nothing.
-        string id = (Find(row)?.RecordId) ?? Guid.NewGuid().ToString("N");
+        string id = Find(row)?.RecordId ?? Guid.NewGuid().ToString("N");
         var copy = Copy(row); copy.RecordId = id;
         Commit(state =>
         {
@@ -300,7 +300,7 @@ internal static class RecordsTests
         // The raw file bytes, read as UTF-8, must not contain the email in plain text.
         Require(!System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(Path.Combine(dir, "records.bin"))).Contains(business.Email),
             "Recipient details encrypted on disk", log);
-        Require(!System.Text.Json.JsonSerializer.Serialize(new Settings()).Contains("Password"), "Desktop settings contain no mail password", log);
+        Require(!JsonSerializer.Serialize(new Settings()).Contains("Password"), "Desktop settings contain no mail password", log);
         string firstId = CompanyClient.Campaign(new Settings { Subject = "Fixture", Description = "Merhaba fixture" },
             "%PDF-1.4\nfixture"u8.ToArray());
         // Campaign must return the same 64-character id for equal settings and PDF bytes.
@@ -308,7 +308,7 @@ internal static class RecordsTests
             new Settings { Subject = "Fixture", Description = "Merhaba fixture" },
             "%PDF-1.4\nfixture"u8.ToArray()), "Campaign identity stable between devices", log);
 
-        // Regression: company A and company B cannot see each other's cached
+        // Company A and company B cannot see each other's cached
         // customer data, including after an app restart.
         SettingsStore.UseIsolatedTestRoot(Path.Combine(dir, "Profiles"));
         var companyA = new Settings { TenantId = new string('a', 32), TenantName = "Company A", SubscriptionKey = new string('a', 64) };

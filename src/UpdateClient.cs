@@ -59,7 +59,7 @@ public static class UpdateClient
         Verify(release);
         // Build metadata after a plus sign is dropped from ProductVersion before the comparison;
         // an equal or older release returns null.
-        return new Version(release.Version) > new Version(System.Windows.Forms.Application.ProductVersion.Split('+')[0]) ? release : null;
+        return new Version(release.Version) > new Version(Application.ProductVersion.Split('+')[0]) ? release : null;
     }
     public static async Task<string> Download(ReleaseInfo release, Action<int> progress, CancellationToken ct)
     {
