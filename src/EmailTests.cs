@@ -53,7 +53,7 @@ internal static class EmailTests
     /// <summary>
     /// Throws with the case name so the outer catch writes it to the report as the failure.
     /// </summary>
-    static void Assert(bool condition, string name, ref List<string> report)
+    static void Assert(bool condition, string name, List<string> report)
     {
         if (!condition) throw new Exception(name);
         report.Add("PASS " + name);
@@ -71,7 +71,7 @@ internal static class EmailTests
                 """<a href="mailto:info%40firma.test,satis@firma.test?subject=Merhaba">Yazın</a><p>INFO@firma.test destek&#64;firma.test</p><script>const fake='code@firma.test'</script><img src="logo@2x.png"><p>logo@2x.png</p>""");
             Assert(found.Count == 3 && found.Contains("info@firma.test") && found.Contains("destek@firma.test"),
                 "Multiple emails, encoded mailto, entities, duplicates and asset/script filtering: " +
-                string.Join(",", found), ref report);
+                string.Join(",", found), report);
 
             // Of five links, the fragment duplicate, the other host and the javascript: link
             // should drop out, leaving two same-host pages.
@@ -79,7 +79,7 @@ internal static class EmailTests
                 """<a href="/iletisim">İletişim</a><a href="/iletisim#footer">İletişim</a><a href="https://evil.test/contact">Contact</a><a href="javascript:contact()">Contact</a><a href="/about">Hakkımızda</a>""",
                 new Uri("https://firma.test/"));
             Assert(links.Count == 2 && links.All(x => x.Host == "firma.test"),
-                "Only distinct contact/about pages on same site", ref report);
+                "Only distinct contact/about pages on same site", report);
 
             using var handler = new FakeHandler();
             using var http = new HttpClient(handler);
@@ -90,7 +90,7 @@ internal static class EmailTests
             handler.Pages["/about"] = "<p>iletisim@firma.test satis@firma.test</p>";
             var result = await WebsiteEmail.Scan(http, "https://firma.test/", CancellationToken.None);
             Assert(result.PagesRead == 3 && result.Emails.Count == 2,
-                "Email discovered on contact page when homepage has none", ref report);
+                "Email discovered on contact page when homepage has none", report);
             var contactScan = result;
 
             // /about now returns 404; the scan should still keep the contact page's address and
@@ -98,7 +98,7 @@ internal static class EmailTests
             handler.Pages.Remove("/about");
             result = await WebsiteEmail.Scan(http, "https://firma.test/", CancellationToken.None);
             Assert(result.Emails.Count == 1 && result.FailedPages == 1,
-                "Broken secondary page preserves successful results", ref report);
+                "Broken secondary page preserves successful results", report);
 
             // Ten contact links check the cap: the homepage plus four linked pages makes five
             // reads and five requests.
@@ -108,7 +108,7 @@ internal static class EmailTests
             handler.Requests.Clear();
             result = await WebsiteEmail.Scan(http, "https://firma.test/", CancellationToken.None);
             Assert(result.PagesRead == 5 && handler.Requests.Count == 5,
-                "At most five pages per website", ref report);
+                "At most five pages per website", report);
 
             using var cts = new CancellationTokenSource();
             // The token is cancelled before the scan starts; if Scan returns normally, the thrown
@@ -124,21 +124,21 @@ internal static class EmailTests
             handler.Redirect = true;
             result = await WebsiteEmail.Scan(http, "https://firma.test/", CancellationToken.None);
             Assert(result.FailedPages == 1 && handler.Requests.All(x => x.Host == "firma.test"),
-                "Cross-site redirect from contact page is not followed", ref report);
+                "Cross-site redirect from contact page is not followed", report);
 
             Assert(WebsiteEmail.Extract("<html><p>E-posta bilgisi bulunmuyor.</p></html>").Count == 0,
-                "Empty email result remains empty", ref report);
+                "Empty email result remains empty", report);
             // Expects the addresses in page order, with nothing made up from the heading text.
             Assert(
                 WebsiteEmail.Extract(
                     """<h1>Ornek Holding</h1><p>info@ornekholding.example personal@gmail.com</p>""")
                     .SequenceEqual(["info@ornekholding.example", "personal@gmail.com"]),
                 "Company names never generate addresses; published personal emails are retained",
-                ref report);
+                report);
             // Checks Sources from the scan whose addresses came from the contact and about pages.
             Assert(contactScan.Sources["iletisim@firma.test"] == "https://firma.test/iletisim" &&
                 contactScan.Sources["satis@firma.test"] == "https://firma.test/about",
-                "Every extracted address has its actual source page", ref report);
+                "Every extracted address has its actual source page", report);
         }
         catch (Exception ex) { report.Add("FAIL " + ex); Environment.ExitCode = 1; }
         // The report is written whether the run passed or failed.
